@@ -1,0 +1,180 @@
+using System;
+using System.Windows.Input;
+using GalaSoft.MvvmLight.Command;
+using Shell.Domain.DataTransferObjects;
+using Shell.Technical_Services.Messaging;
+
+namespace Shell.Application.ViewModel.Settings
+{
+
+    /// <summary>
+    /// A settings entry rendered as a button. Pressing it sends an invoke request through the
+    /// mediator, not a value change.
+    /// </summary>
+    public class ButtonViewModel : BaseSettingsViewModel
+    {
+        /// <summary>
+        /// modelId and id go to the base class. They identify the device model and setting when the
+        /// button is invoked.
+        /// </summary>
+        public ButtonViewModel(IMediatorFacade mediatorFacade, int modelId, Guid id, string name, string buttonText, string helpText, bool enabled, bool canInvoke, bool isProtected)
+            : base(modelId, id)
+        {
+            this.mediatorFacade = mediatorFacade;
+            this.name = name;
+            this.buttonText = buttonText;
+            this.helpText = helpText;
+            this.enabled = enabled;
+            this.canInvoke = canInvoke;
+            this.isProtected = isProtected;
+        }
+        
+        public string Name
+        {
+            get { return name; }
+            set
+            {
+                if (value != name)
+                {
+                    name = value;
+                    RaisePropertyChanged("Name");
+                }
+            }
+        }
+
+        public string ButtonText
+        {
+            get { return buttonText; }
+            set 
+            { 
+                if (value != buttonText) 
+                {
+                    buttonText = value;
+                    RaisePropertyChanged("ButtonText");
+                } 
+            }
+        }
+
+        public string HelpText
+        {
+            get { return helpText; }
+            set 
+            { 
+                if (value != helpText)
+                {
+                    helpText = value;
+                    RaisePropertyChanged("HelpText");
+                } 
+            }
+        }
+
+        public bool Enabled
+        {
+            get { return enabled; }
+            set 
+            { 
+                if (value != enabled)
+                {
+                    enabled = value;
+                    RaisePropertyChanged("Enabled");
+                } 
+            }
+        }
+
+        public bool CanInvoke
+        {
+            get { return canInvoke; }
+            set 
+            { 
+                if (value != canInvoke)
+                {
+                    canInvoke = value;
+                    RaisePropertyChanged("CanInvoke");
+                } 
+            }
+        }
+
+        public bool IsProtected
+        {
+            get { return isProtected; }
+            set 
+            { 
+                if (value != isProtected)
+                {
+                    isProtected = value;
+                    RaisePropertyChanged("IsProtected");
+                } 
+            }
+        }
+
+        /// <summary>
+        /// Created once and cached. RelayCommand gets no CanExecute here, so the command is always
+        /// executable; Enabled and CanInvoke do not gate it.
+        /// </summary>
+        public ICommand InvokeCmd
+        {
+            get { return invokeCmd ?? (invokeCmd = new RelayCommand(InvokeCmdClick)); }
+        }
+
+        /// <summary>
+        /// The request carries only the model Id and setting Id. Whoever handles
+        /// RequestSettingInvokeMessageBag performs the action.
+        /// </summary>
+        private void InvokeCmdClick()
+        {
+            RequestSettingInvokeMessageBag bag = new RequestSettingInvokeMessageBag
+                                                     {
+                                                         Id = modelId,
+                                                         SettingId = settingId
+                                                     };
+
+            mediatorFacade.NotifyColleagues<RequestSettingInvokeMessageBag>("RequestSettingInvokeMessageBag", bag);
+        }
+
+        /// <summary>
+        /// Compares only display text and flags. modelId, settingId and the mediator are left out,
+        /// so identical buttons for different models or settings compare equal.
+        /// </summary>
+        protected bool Equals(ButtonViewModel other)
+        {
+            return string.Equals(name, other.name) && string.Equals(buttonText, other.buttonText) && string.Equals(helpText, other.helpText) && enabled.Equals(other.enabled) && canInvoke.Equals(other.canInvoke) && isProtected.Equals(other.isProtected);
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (ReferenceEquals(null, obj)) return false;
+            if (ReferenceEquals(this, obj)) return true;
+            if (obj.GetType() != this.GetType()) return false;
+            return Equals((ButtonViewModel) obj);
+        }
+
+        /// <summary>
+        /// Hashes the same fields Equals compares. The hash changes when any of them changes, so do
+        /// not modify an instance while it is a key in a hash-based collection.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                var hashCode = (name != null ? name.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (buttonText != null ? buttonText.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ (helpText != null ? helpText.GetHashCode() : 0);
+                hashCode = (hashCode*397) ^ enabled.GetHashCode();
+                hashCode = (hashCode*397) ^ canInvoke.GetHashCode();
+                hashCode = (hashCode*397) ^ isProtected.GetHashCode();
+                return hashCode;
+            }
+        }
+
+        private IMediatorFacade mediatorFacade;
+
+        private string name;
+        private string buttonText;
+        private string helpText;
+        private bool enabled;
+        private bool canInvoke;
+        private bool isProtected;
+
+        private ICommand invokeCmd;
+    }
+}

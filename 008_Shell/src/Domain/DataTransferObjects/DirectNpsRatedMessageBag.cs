@@ -1,0 +1,12 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    using System.Diagnostics.CodeAnalysis;
+
+    /// <summary>
+    /// Carries no data, so the message type itself is the whole signal.
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public class DirectNpsRatedMessageBag
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace Shell.Domain.DataTransferObjects
+{
+    using System.Diagnostics.CodeAnalysis;
+
+    /// <summary>
+    /// Id is an int and defaults to 0 when the sender leaves it unset.
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public class RequestResetPasswordMessageBag
+    {
+        public int Id { get; set; }
+    }
+}

@@ -1,0 +1,41 @@
+using System.Diagnostics.CodeAnalysis;
+using Shell.Domain.DataTransferObjects.ConfigurationMessages;
+using Shell.Domain.Model.Configuration;
+using Shell.Domain.Model.DevicePluginMergeService;
+using Shell.Domain.Types;
+
+namespace Shell.Domain.Model.CheckForUpdateService
+{
+    [ExcludeFromCodeCoverage]
+    public static class UpdateInfoBuilder
+    {
+        public static ProductUpdateInfo BuildDeviceProductUpdateInfo(IDevicePluginAdapter device)
+        {
+            // Id is the adapter's hash code, so it identifies the device only while that code
+            // stays the same.
+            ProductUpdateInfo updateInfo = new ProductUpdateInfo()
+            {
+                Id = device.GetHashCode(),
+                ProductName = device.ProductName,
+                IsUpdateAvailable = device.IsUpdateAvailable,
+                HasReleaseNote = (device.LatestFirmwareVersionReleaseNoteUrl != null) ? true : false
+            };
+
+            return updateInfo;
+        }
+
+        public static ProductUpdateInfo BuildApplicationProductInfo(IConfiguration configuration)
+        {
+            // Always reports a release note for the application, whatever URL is stored.
+            ProductUpdateInfo updateInfo = new ProductUpdateInfo()
+            {
+                IsApplicationUpdate = true,
+                IsUpdateAvailable = configuration.DirectUpdateInfo.IsUpdateAvailable,
+                ProductName = configuration.ProductName,
+                HasReleaseNote = true
+            };
+
+            return updateInfo;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Shell.Domain.Types.DeviceSettings {
+	/// <summary>
+	/// IsProtected marks a setting that needs extra handling, such as a device password.
+	/// </summary>
+	public interface IBaseSetting {
+		Guid Id { get; set; }
+		string Name { get; set; }
+		string HelpText { get; set; }
+
+		bool Enabled { get; set; }
+		bool CanInvoke { get; set; }
+
+		bool IsProtected { get; set; }
+	}
+}
