@@ -15,7 +15,7 @@ namespace BIZ2400_II
     using DevicePluginInterface.Settings;
     using DiagnosticsDataFeatureInterface;
     using FirmwareUpdateFeatureInterface;
-    using JabraHidDevice;
+    using FenlarioHidDevice;
     using Microsoft.Practices.EnterpriseLibrary.Logging;
 
     /// <summary>
@@ -37,7 +37,7 @@ namespace BIZ2400_II
         #endregion
 
         #region private fields
-        private JabraHidDeviceFactory jabraHidDeviceFactory;
+        private FenlarioHidDeviceFactory jabraHidDeviceFactory;
         private readonly SettingsBase settings;
         #endregion
 
@@ -373,7 +373,7 @@ namespace BIZ2400_II
             XDocument parameters = DeviceParametersDoc();
             string loggerFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Contoso\Direct\BIZ2400_II_DeviceSettings.xml");
             Logger.Write("BIZ2400_II: Creating HID device factory");
-            jabraHidDeviceFactory = new JabraHidDeviceFactory();
+            jabraHidDeviceFactory = new FenlarioHidDeviceFactory();
             jabraHidDeviceFactory.Initialize(parameters, loggerFullPath, false);
 
             device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using DevicePluginInterface;
-using JabraHidDevice;
+using FenlarioHidDevice;
 using BatteryStatusFeatureInterface;
 using FirmwareUpdateFeatureInterface;
 using CommunicationLinkFeatureInterface;
@@ -45,7 +45,7 @@ namespace HANDSET450
 
         private bool isLineBusy = false;
 
-		private JabraHidDeviceFactory jabraHidDeviceFactory;
+		private FenlarioHidDeviceFactory jabraHidDeviceFactory;
 
 		private readonly SettingsBase settings;
 		internal DeviceApi.IDevice device;
@@ -124,7 +124,7 @@ namespace HANDSET450
 				XDocument definitions = DeviceParametersDoc();
 				string settingsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Jabra\Direct\HANDSET450_DeviceSettings.xml");
 				Logger.Write("HANDSET450: Creating device factory");
-				jabraHidDeviceFactory = new JabraHidDevice.JabraHidDeviceFactory();
+				jabraHidDeviceFactory = new FenlarioHidDevice.FenlarioHidDeviceFactory();
 				jabraHidDeviceFactory.Initialize(definitions, settingsFilePath, false); 
 
 				Logger.Write(string.Format("HANDSET450: Creating device instance for {0}", id.DevicePath));

@@ -69,6 +69,36 @@ namespace FenlarioHidDevice
             var handler = this.GnpHandler;
             return handler != null ? handler(request) : new GnpPacket { Command = request.Command, Type = request.Type, DestinationAddress = request.DestinationAddress, Data = request.Data };
         }
+
+        /// <summary>
+        /// Every command the device received through the HID access library, oldest first.
+        /// </summary>
+        public List<int> ReceivedCommands { get; } = new List<int>();
+
+        /// <summary>
+        /// Raised with the parameter id and its new value when SetValue changes a value.
+        /// </summary>
+        public event Action<int, string> ValueChanged;
+
+        /// <summary>
+        /// Changes a parameter value as the device does, on its own (a test) or on a write through
+        /// the HID access library, and announces the change. An unchanged value raises nothing.
+        /// </summary>
+        public void SetValue(int parameterId, string value)
+        {
+            lock (this.Values)
+            {
+                string oldValue;
+                if (this.Values.TryGetValue(parameterId, out oldValue) && oldValue == value)
+                {
+                    return;
+                }
+
+                this.Values[parameterId] = value;
+            }
+
+            this.ValueChanged?.Invoke(parameterId, value);
+        }
     }
 
     public static class SimulatedDevices

@@ -1,4 +1,4 @@
-using JabraTelephonyApi;
+using FenlarioTelephonyApi;
 using System;
 using System.Collections;
 using System.Net.NetworkInformation;

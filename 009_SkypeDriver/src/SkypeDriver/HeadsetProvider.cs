@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using JabraTelephonyApi;
+using FenlarioTelephonyApi;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 using UsbDeviceInfo;
 

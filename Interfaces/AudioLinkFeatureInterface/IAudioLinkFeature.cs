@@ -1,0 +1,11 @@
+namespace AudioLinkFeatureInterface
+{
+    public interface IAudioLinkFeature
+    {
+        bool ShowAudioLinkControl { get; }
+
+        bool CanSetAudioLink { get; }
+
+        bool AudioLink { get; set; }
+    }
+}

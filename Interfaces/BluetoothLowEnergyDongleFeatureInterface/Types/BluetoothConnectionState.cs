@@ -1,0 +1,10 @@
+namespace BluetoothLowEnergyDongleFeatureInterface.Types
+{
+    public enum BluetoothConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

@@ -1,0 +1,8 @@
+namespace BluetoothLowEnergyDongleFeatureInterface.Types
+{
+    public enum BluetoothConnectionType
+    {
+        Classic,
+        Ble
+    }
+}

@@ -1,0 +1,7 @@
+namespace BluetoothLowEnergyDongleFeatureInterface.Types
+{
+    public enum SearchType
+    {
+        All
+    }
+}

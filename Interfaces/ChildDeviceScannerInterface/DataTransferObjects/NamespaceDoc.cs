@@ -1,0 +1,10 @@
+namespace ChildDeviceScannerInterface.DataTransferObjects
+{
+    /// <summary>
+    /// Holds this namespace, which the Shell imports; the scanner's transfer objects are in
+    /// ChildDeviceScannerInterface.
+    /// </summary>
+    internal static class NamespaceDoc
+    {
+    }
+}

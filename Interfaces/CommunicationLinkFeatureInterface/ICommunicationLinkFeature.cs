@@ -1,0 +1,11 @@
+namespace CommunicationLinkFeatureInterface
+{
+    public interface ICommunicationLinkFeature
+    {
+        bool ShowCommunicationLinkControl { get; }
+
+        bool CanSetCommunicationLink { get; }
+
+        bool CommunicationLink { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ConnectedHeadsetFeatureInterface
+{
+    public interface IConnectedHeadsetFeature
+    {
+        bool IsHeadsetConnected { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CustomNameFeatureInterface
+{
+    public interface ICustomNameFeature
+    {
+        string CustomName { get; }
+    }
+}

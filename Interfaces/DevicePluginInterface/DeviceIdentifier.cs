@@ -1,0 +1,9 @@
+namespace DevicePluginInterface
+{
+    /// <summary>
+    /// Base of all identifiers handed to IDeviceFamilyFactoryPart; plugins tell them apart by type.
+    /// </summary>
+    public abstract class DeviceIdentifier
+    {
+    }
+}

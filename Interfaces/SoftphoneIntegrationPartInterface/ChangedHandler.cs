@@ -1,0 +1,4 @@
+namespace SoftphoneIntegrationPartInterface
+{
+    public delegate void ChangedHandler<T>(ISoftphoneIntegrationPart sender, T value);
+}
