@@ -39,7 +39,7 @@ namespace UsbDeviceInfo
         /// </summary>
         public bool ContainsDevicePath(string devicePath)
         {
-            return this.TopLevelCollections.Any(tlc => string.Equals(tlc.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+            return this.TopLevelCollections.Any(tlc => tlc.DevicePath == devicePath);
         }
     }
 }

@@ -14,12 +14,8 @@ using Shell.Application.ViewModel.DialogBoxes;
 using Shell.Application.ViewModel.Intro;
 using Shell.Application.ViewModel.Menu;
 using Shell.Domain.DataTransferObjects;
-using Shell.Domain.Models;
-using Shell.Domain.Models.Devices;
-using Shell.Domain.PluginHost;
 using Shell.Foundation.Win32Service;
 using Shell.Technical_Services.Messaging;
-using Shell.Technical_Services_Interfaces.Persistance.EntityModel;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Shell.Application.ViewModel

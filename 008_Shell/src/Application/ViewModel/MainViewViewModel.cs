@@ -7,7 +7,6 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Shell.Application.Locator;
 using Shell.Domain.DataTransferObjects;
-using Shell.Domain.Model.Constants;
 using Shell.Domain.Types;
 using Shell.Technical_Services;
 using Shell.Technical_Services.Messaging;

@@ -10,6 +10,7 @@ namespace Shell.Domain.DataTransferObjects
     [ExcludeFromCodeCoverage]
     public class RequestSettingChangeMessageBag
     {
+        public const string MessageKey = "RequestSettingChangeMessageBag";
         public int Id { get; set; }
 
         public Guid SettingId { get; set; }

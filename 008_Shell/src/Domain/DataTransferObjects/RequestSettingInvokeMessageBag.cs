@@ -9,6 +9,7 @@ namespace Shell.Domain.DataTransferObjects
     [ExcludeFromCodeCoverage]
     public class RequestSettingInvokeMessageBag
     {
+        public const string MessageKey = "RequestSettingInvokeMessageBag";
         public int Id { get; set; }
 
         public Guid SettingId { get; set; }

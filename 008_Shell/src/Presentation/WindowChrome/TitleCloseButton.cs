@@ -24,7 +24,7 @@ namespace Shell.Presentation.WindowChrome
                 // This always closes the application's main window, not the window that hosts this
                 // button. WM_SYSCOMMAND with SC_CLOSE takes the normal close path, so Closing
                 // handlers still run.
-                NativeMethods.SendMessage(new WindowInteropHelper(Application.Current.MainWindow).Handle, SYSCOMMAND, SC_CLOSE, 0);
+                NativeMethods.SendMessage(new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle, SYSCOMMAND, SC_CLOSE, 0);
             };
         }
     }

@@ -11,7 +11,6 @@ namespace Shell.Application.ViewModel.Menu
     using Shell.Application.Locator;
     using Shell.Application.ViewModel.Menu.Nps;
     using Shell.Domain.DataTransferObjects;
-    using Shell.Foundation.Misc;
     using Shell.Technical_Services.Messaging;
 
     /// <summary>

@@ -17,7 +17,6 @@ namespace Shell.Application.ViewModel.Menu
     using Shell.Application.ViewModel.Menu.ProductUpdate;
     using Shell.Domain.DataTransferObjects;
     using Shell.Domain.Types;
-    using Shell.Foundation.Misc;
     using Shell.Foundation.Win32Service;
     using Shell.Technical_Services.Messaging;
 

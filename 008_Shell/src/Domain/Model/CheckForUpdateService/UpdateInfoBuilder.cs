@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Shell.Domain.DataTransferObjects.ConfigurationMessages;
 using Shell.Domain.Model.Configuration;
 using Shell.Domain.Model.DevicePluginMergeService;
 using Shell.Domain.Types;

@@ -97,7 +97,7 @@ namespace Shell.Domain.Model.DomainService
         public bool SupportsSettingsForCurrentFirmwareVersion { get; set; }
         public bool HasSettings { get; set; }
         public bool HasUnsavedChanges { get; set; }
-        public IList<DeviceSettings.SettingsGroup> SettingsGroup { get; set; }
+        public IList<Types.DeviceSettings.SettingsGroup> SettingsGroup { get; set; }
 
         #endregion
 

@@ -15,6 +15,8 @@ using Shell.Technical_Services;
 
 namespace Shell.Domain.Model.DomainService
 {
+    using Environment = System.Environment;
+
     [ExcludeFromCodeCoverage]
     internal static class DiagnosticReport
     {

@@ -1,0 +1,28 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using GalaSoft.MvvmLight.Threading;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
+using Shell.Application;
+using Shell.Presentation.View;
+
+namespace Shell
+{
+    /// <summary>
+    /// The program's start: the domain is built before any view model, then the main window is shown.
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public partial class App
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+
+            DispatcherHelper.Initialize();
+            Logger.Write("[Start]", "RI");
+            Boot.Initialize();
+
+            this.MainWindow = new MainWindow();
+            this.MainWindow.Show();
+        }
+    }
+}
