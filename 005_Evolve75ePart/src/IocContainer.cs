@@ -1,3 +1,4 @@
+using Autofac;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Evolve75e_Part

@@ -5,5 +5,11 @@ namespace UsbHidDeviceInterface
     /// </summary>
     public interface IUsbHidDevice
     {
+        /// <summary>
+        /// The data of the device's feature report with this id.
+        /// </summary>
+        byte[] GetFeatureReport(byte reportId);
+
+        void SetFeatureReport(byte reportId, byte[] data);
     }
 }

@@ -63,6 +63,17 @@ namespace Tests.DevicePlugins
             return plugin;
         }
 
+        /// <summary>A docked HANDSET 450 with a full battery, no password and the standard softphone.</summary>
+        protected static Dictionary<int, string> HandsetValues() => new Dictionary<int, string>
+        {
+            { 4, "Handset audio" }, { 10004, "True" }, { 3513, "True" }, { 5050, "SKU-1" }, { 5046, "1" },
+            { 3500, "0401" }, { 5059, "03FF0308" }, { 5000, "80" }, { 5001, "False" }, { 5002, "False" },
+            { 5016, new string('0', 32) }, { 5009, "1" }, { 5061, "True" }, { 5051, "20" },
+            { 10005, "508d6cfd-d51d-4c0a-95cb-93f5d849e425" }, { 5057, "255" }, { 5055, "False" }, { 5006, "True" },
+            { 4006, "False" }, { 5028, "True" }, { 5048, "0" }, { 3804, "2.0.1" }, { 3802, "1.0.0" }, { 3511, "HS12345678" },
+            { 3711, ErrorCodes(0) }, { 3715, ErrorCodes(2, 0xFF, -1) },
+        };
+
         protected static string Hex(params byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
 
         protected static string Text(string text) => Hex(Encoding.UTF8.GetBytes(text));

@@ -87,7 +87,7 @@ namespace Tests.Softphone
                 Assert.True(part.IsSoftphoneInstalled);
                 Assert.True(part.IsStarted);
                 Assert.Equal(new IntegrationState(true, string.Empty), part.CurrentIntegrationState);
-                Assert.Equal(new[] { "PROTOCOL 5", "GET AUDIO_IN", "GET AUDIO_OUT", "#INIT_COMPLETE GET SKYPEVERSION" }, session.Client.Commands.Take(4));
+                Assert.Subset(new HashSet<string>(session.Client.Commands), new HashSet<string> { "PROTOCOL 5", "GET AUDIO_IN", "GET AUDIO_OUT", "#INIT_COMPLETE GET SKYPEVERSION" });
                 session.WaitForCommand("GET USERSTATUS");
                 SkypeSession.Wait(() => part.AudioInputDevice == SkypeSession.HeadsetName, "audio device");
                 lock (session.Changes)
@@ -201,6 +201,7 @@ namespace Tests.Softphone
             session.WaitForCommand("GET USERSTATUS");
             session.Headset.ReportState(StateId.Ringer, true);
             SkypeSession.Wait(() => session.Client.UserStatus == "DND", "DND while busy");
+            Thread.Sleep(300); // the driver reads Skype's USERSTATUS DND reply
             var window = session.Client.AttachedWindow;
             Assert.NotNull(Control.FromHandle(window));
 

@@ -113,10 +113,13 @@ namespace SkypeDriver
 
         public void Dispose()
         {
+            callManager.ResetSkypePresence();
+            // The reset is queued on this window, which closes next; send it while the ping timer
+            // that SkypeMessageSender uses still exists.
+            Application.DoEvents();
+
             skypePingTimer.Dispose();
             skypePingTimer = null;
-
-            callManager.ResetSkypePresence();
 
             if (rxThread != null)
             {
