@@ -71,7 +71,7 @@ namespace UsbDeviceScanner
             return device.VendorId == FENLARIO_USB_VID && device.ParentSerialNumber == null && !device.States.ContainsKey("DfuMode");
         }
 
-        private static UsbHidDeviceInfo CreateDeviceInfo(SimulatedDevice device)
+        internal static UsbHidDeviceInfo CreateDeviceInfo(SimulatedDevice device)
         {
             Version firmwareVersion;
             Version.TryParse(device.FirmwareVersion, out firmwareVersion);

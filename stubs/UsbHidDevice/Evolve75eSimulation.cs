@@ -1,4 +1,4 @@
-// Stand-in for the Evolve 75e headset's own side of the GN protocol and of its HID feature
+// Stand-in for the 75e headset's own side (Evolve75e_Part) of the GN protocol and of its HID feature
 // reports: the values it keeps in memory. Attach it to a simulated device (SimulatedDevices.Plug)
 // and the GN protocol requests that reach that device are answered here; the feature reports are
 // kept in the device's States under FeatureReportsKey, where UsbHidDevice reads and writes them.

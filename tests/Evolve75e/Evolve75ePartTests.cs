@@ -17,7 +17,7 @@ using Xunit;
 namespace Tests.Evolve75e
 {
     /// <summary>
-    /// The Evolve 75e part composed through MEF from its assembly as the program composes it, on
+    /// The Evolve75e_Part factory composed through MEF from its assembly as the program composes it, on
     /// simulated headsets (unplugged, and their plug-ins disposed, after each test).
     /// </summary>
     public class Evolve75ePartTests : IDisposable
