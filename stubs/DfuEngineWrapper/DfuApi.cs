@@ -18,7 +18,6 @@ namespace DfuEngineWrapper
 {
     public enum DfuState
     {
-        AppIdle,
         DfuIdle,
         DfuDownloadBusy,
         DfuManifest
@@ -27,7 +26,6 @@ namespace DfuEngineWrapper
     public enum DfuResultCode
     {
         Success,
-        DeviceNotFound,
         DownloadFailed
     }
 

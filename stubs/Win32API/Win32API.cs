@@ -67,6 +67,7 @@ namespace SkypeDriver
         private static readonly Dictionary<string, int> registeredMessages = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<IntPtr, WindowProcedure> windows = new Dictionary<IntPtr, WindowProcedure>();
         private static int nextWindowHandle = 0x7E000010;
+        private const int SEND_TIMEOUT_MS = 3000;
 
         // No keyboard or mouse input reaches the windows of this process here, so the last input
         // is the moment the stand-in was loaded.
@@ -89,20 +90,21 @@ namespace SkypeDriver
         public static IntPtr SendMessageTimeout(IntPtr hWnd, int msg, int wParam, int lParam, SendMessageTimeoutFlags fuFlags, int uTimeout, out IntPtr lpdwResult)
         {
             lpdwResult = IntPtr.Zero;
-            foreach (var procedure in Targets(hWnd))
+            var procedures = Targets(hWnd).ToList();
+            foreach (var procedure in procedures)
             {
                 var result = procedure(msg, new IntPtr(wParam), new IntPtr(lParam), null);
                 if (result != IntPtr.Zero)
                     lpdwResult = result;
             }
 
-            if (hWnd != HWND_BROADCAST && !windows.ContainsKey(hWnd))
-            {
-                var control = Control.FromHandle(hWnd);
-                if (control == null)
-                    return IntPtr.Zero;
-                lpdwResult = Deliver(control, msg, new IntPtr(wParam), new IntPtr(lParam), true);
-            }
+            if (hWnd == HWND_BROADCAST || procedures.Count > 0)
+                return new IntPtr(1);
+
+            var control = Control.FromHandle(hWnd);
+            if (control == null)
+                return IntPtr.Zero;
+            lpdwResult = Deliver(control, msg, new IntPtr(wParam), () => new IntPtr(lParam), null, true);
             return new IntPtr(1);
         }
 
@@ -120,7 +122,7 @@ namespace SkypeDriver
             var control = Control.FromHandle(hWnd);
             if (control == null)
                 return false;
-            Deliver(control, msg, new IntPtr(wParam), new IntPtr(lParam), false);
+            Deliver(control, msg, new IntPtr(wParam), () => new IntPtr(lParam), null, false);
             return true;
         }
 
@@ -141,19 +143,19 @@ namespace SkypeDriver
             // The receiver reads a COPYDATASTRUCT at lParam and cbData bytes at its lpData, the text
             // in UTF-8 with its terminating null, valid while the message is handled.
             byte[] bytes = Encoding.UTF8.GetBytes((lParam.data ?? string.Empty) + "\0");
-            IntPtr data = Marshal.AllocHGlobal(bytes.Length);
-            IntPtr cds = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(COPYDATASTRUCT)));
-            try
+            int dwData = lParam.dwData;
+            return Deliver(control, msg, wParam, () =>
             {
+                IntPtr data = Marshal.AllocHGlobal(bytes.Length);
                 Marshal.Copy(bytes, 0, data, bytes.Length);
-                Marshal.StructureToPtr(new COPYDATASTRUCT { dwData = new IntPtr(lParam.dwData), cbData = bytes.Length, lpData = data }, cds, false);
-                return Deliver(control, msg, wParam, cds, true);
-            }
-            finally
+                IntPtr cds = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(COPYDATASTRUCT)));
+                Marshal.StructureToPtr(new COPYDATASTRUCT { dwData = new IntPtr(dwData), cbData = bytes.Length, lpData = data }, cds, false);
+                return cds;
+            }, cds =>
             {
+                Marshal.FreeHGlobal(((COPYDATASTRUCT)Marshal.PtrToStructure(cds, typeof(COPYDATASTRUCT))).lpData);
                 Marshal.FreeHGlobal(cds);
-                Marshal.FreeHGlobal(data);
-            }
+            }, true);
         }
 
         public static bool GetLastInputInfo(ref LASTINPUTINFO plii)
@@ -195,27 +197,39 @@ namespace SkypeDriver
         }
 
         /// <summary>
-        /// Hands the message to the window's procedure on the window's thread: at once and waiting
-        /// for its result (sent), or queued behind the window's other messages (posted).
+        /// Hands the message to the window's procedure on the window's thread: waiting for its
+        /// result (sent), or queued behind the window's other messages (posted). A window whose
+        /// thread no longer runs its message loop is closed: a message sent to it fails after
+        /// SEND_TIMEOUT_MS, as to a window that no longer exists.
         /// </summary>
-        private static IntPtr Deliver(Control control, int msg, IntPtr wParam, IntPtr lParam, bool send)
+        private static IntPtr Deliver(Control control, int msg, IntPtr wParam, Func<IntPtr> makeLParam, Action<IntPtr> releaseLParam, bool send)
         {
             IntPtr result = IntPtr.Zero;
             Action wndProc = () =>
             {
-                var message = Message.Create(control.Handle, msg, wParam, lParam);
-                control.WindowTarget.OnMessage(ref message);
-                result = message.Result;
+                IntPtr lParam = makeLParam();
+                try
+                {
+                    var message = Message.Create(control.Handle, msg, wParam, lParam);
+                    control.WindowTarget.OnMessage(ref message);
+                    result = message.Result;
+                }
+                finally
+                {
+                    releaseLParam?.Invoke(lParam);
+                }
             };
 
             try
             {
-                if (!send)
-                    control.BeginInvoke(wndProc);
-                else if (control.InvokeRequired)
-                    control.Invoke(wndProc);
-                else
+                if (send && !control.InvokeRequired)
+                {
                     wndProc();
+                    return result;
+                }
+                var handled = control.BeginInvoke(wndProc);
+                if (send && !handled.AsyncWaitHandle.WaitOne(SEND_TIMEOUT_MS))
+                    return IntPtr.Zero;
             }
             catch (Exception)
             {

@@ -4,26 +4,24 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
-using ChildDeviceScannerInterface;
 using FenlarioHidDevice;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Model;
 using Shell.Domain.Model.Configuration.Repository;
 using Shell.Domain.Model.DomainService;
-using Shell.Domain.Model.MEFParts;
 using Shell.Domain.Types.DeviceSettings;
 using Shell.Technical_Services.Messaging;
 using Tests.DevicePlugins;
+using Tests.Support;
 using Xunit;
 using ContextType = Shell.Domain.Model.DevicePluginMergeService.DevicePluginAdapter.ContextType;
-using ShellEnvironment = Shell.Domain.Model.Environment.Environment;
 
 namespace Tests.ShellDevices
 {
     /// <summary>
-    /// The device jobs through the program's services as ModelCollection joins them, over the two
-    /// real device parts and the USB scanner stand-in, with the device cache and the general
-    /// settings in memory in place of the database.
+    /// The device jobs through the program's services as ModelCollection joins them (the test
+    /// run's ProgramModel: the real device parts, the USB scanner stand-in, the device cache and
+    /// the general settings in memory in place of the database). Each test has its own device.
     /// </summary>
     public class DeviceJobsTests : DevicePluginFixture, IDisposable
     {
@@ -31,47 +29,39 @@ namespace Tests.ShellDevices
         private const int Biz2400II = 9296;
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
 
-        private readonly MemoryCachedDevices cache = new MemoryCachedDevices();
+        private readonly ModelCollection model = ProgramModel.Model;
+        private readonly InMemoryCachedDeviceAccess cache = ProgramModel.CachedDevices;
         private readonly Colleague colleague = new Colleague();
-        private readonly string partsFolder = Path.Combine(Path.GetTempPath(), "ShellDevices-" + Guid.NewGuid().ToString("N"));
-        private readonly global::UsbDeviceScanner.UsbDeviceScanner usbScanner = new global::UsbDeviceScanner.UsbDeviceScanner();
-        private ModelCollection model;
+        private readonly string file = Path.Combine(Path.GetTempPath(), "ShellDevices-" + Guid.NewGuid().ToString("N") + ".xml");
 
         public DeviceJobsTests()
         {
             RegisterPackScheme();
-
-            // Only the two device parts, not the softphone part beside the tests.
-            Directory.CreateDirectory(this.partsFolder);
-            foreach (string part in new[] { "BIZ2400_II_Part.dll", "HANDSET450_Part.dll" })
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, part), Path.Combine(this.partsFolder, part));
-            }
         }
 
         [Fact]
         public void A_plugged_handset_is_published_with_its_identity_battery_and_settings()
         {
-            this.Start(Handset450, "0123456789AB");
-            var model = this.colleague.WaitForModel(m => m.SerialNumber == "0123456789AB" && m.SettingsGroup.Count == 3);
+            this.Plug(Handset450, "DJ00000001", HandsetValues());
 
+            // Published at once, then again with the settings read from the device.
+            var model = this.colleague.WaitForModel(m => m.SerialNumber == "DJ00000001" && m.SettingsGroup.Count == 3 && ((ListSetting)Setting(m, "Tone setting")).Value == "Bass");
             Assert.EndsWith("HANDSET 450", model.Name);
             Assert.Equal("1.2.3", model.FirmwareVersion);
             Assert.True(model.IsUsbConnected);
             Assert.Equal(80, model.BatteryStatus.PercentageLevel);
             Assert.Equal(new[] { "Handset", "Softphone (PC)", "Product Information" }, model.SettingsGroup.Select(g => g.Name));
-            Assert.Equal("Bass", ((ListSetting)Setting(model, "Tone setting")).Value);
 
             // The device joins the device cache, which makes it known offline.
-            Assert.Equal("1.2.3", this.cache.GetCachedDevice("0123456789AB").FirmwareVersion);
+            Assert.Equal("1.2.3", this.cache.GetCachedDevice("DJ00000001").FirmwareVersion);
         }
 
         [Fact]
         public void Settings_are_read_changed_and_written_with_progress_up_to_closing_the_dialog()
         {
-            var device = this.Start(Handset450, "0123456789AB");
-            int id = this.WaitForDevice("0123456789AB").Id;
-            this.Settle();
+            var device = this.Plug(Handset450, "DJ00000002", HandsetValues());
+            int id = this.WaitForDevice("DJ00000002").Id;
+            this.Settle("DJ00000002");
 
             this.Send("RequestSettingReadMessageBag", new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
             var reading = this.colleague.WaitForModel(m => m.Id == id);
@@ -98,9 +88,9 @@ namespace Tests.ShellDevices
         [Fact]
         public void An_invoke_reaches_the_plugin_and_a_reset_restores_the_defaults()
         {
-            var device = this.Start(Handset450, "0123456789AB");
-            var model = this.WaitForDevice("0123456789AB");
-            this.Settle();
+            var device = this.Plug(Handset450, "DJ00000003", HandsetValues());
+            var model = this.WaitForDevice("DJ00000003");
+            this.Settle("DJ00000003");
 
             // The plug-in announces its settings after an invoke, and the model is published again.
             this.Send(RequestSettingInvokeMessageBag.MessageKey, new RequestSettingInvokeMessageBag { Id = model.Id, SettingId = Setting(model, "Tone setting").Id });
@@ -117,25 +107,24 @@ namespace Tests.ShellDevices
         [Fact]
         public void A_saved_settings_file_loads_back_and_an_incompatible_one_is_refused()
         {
-            var device = this.Start(Handset450, "0123456789AB");
-            int id = this.WaitForDevice("0123456789AB").Id;
-            string file = Path.Combine(this.partsFolder, "settings.xml");
+            var device = this.Plug(Handset450, "DJ00000004", HandsetValues());
+            int id = this.WaitForDevice("DJ00000004").Id;
 
-            this.Send("RequestSaveSettingsConfigurationMessageBag", new RequestSaveSettingsConfigurationMessageBag { Id = id, FileName = file });
-            var saved = this.WaitForFile(file);
+            this.Send("RequestSaveSettingsConfigurationMessageBag", new RequestSaveSettingsConfigurationMessageBag { Id = id, FileName = this.file });
+            var saved = this.WaitForFile();
             var toneEntry = saved.Descendants("setting").Single(s => (string)s.Attribute("description") == "Tone setting");
             Assert.Equal("Bass", (string)toneEntry.Attribute("value"));
 
             toneEntry.SetAttributeValue("value", "Treble");
-            saved.Save(file);
+            saved.Save(this.file);
             this.colleague.Clear();
-            this.Send("RequestLoadSettingsConfigurationMessageBag", new RequestLoadSettingsConfigurationMessageBag { Id = id, FileName = file });
+            this.Send("RequestLoadSettingsConfigurationMessageBag", new RequestLoadSettingsConfigurationMessageBag { Id = id, FileName = this.file });
             var loaded = this.colleague.WaitForModel(m => m.Id == id && ((ListSetting)Setting(m, "Tone setting")).Value == "Treble");
             Assert.True(loaded.HasUnsavedChanges);
 
             toneEntry.SetAttributeValue("value", "Loud");
-            saved.Save(file);
-            this.Send("RequestLoadSettingsConfigurationMessageBag", new RequestLoadSettingsConfigurationMessageBag { Id = id, FileName = file });
+            saved.Save(this.file);
+            this.Send("RequestLoadSettingsConfigurationMessageBag", new RequestLoadSettingsConfigurationMessageBag { Id = id, FileName = this.file });
             Assert.Equal("No compatible settings in file", this.colleague.WaitFor<ReportEndUserErrorMessageBag>(e => e.Id == id).Error.Title);
             Assert.Equal("1", device.Values[5009]);
         }
@@ -143,49 +132,50 @@ namespace Tests.ShellDevices
         [Fact]
         public void An_unplugged_device_stays_offline_until_it_is_removed()
         {
-            var device = this.Start(Handset450, "0123456789AB");
-            int id = this.WaitForDevice("0123456789AB").Id;
-            this.Settle();
+            var device = this.Plug(Handset450, "DJ00000005", HandsetValues());
+            int id = this.WaitForDevice("DJ00000005").Id;
+            this.Settle("DJ00000005");
 
             SimulatedDevices.Unplug(device.DevicePath);
             var offline = this.colleague.WaitForModel(m => m.Id == id && m.IsOffline);
-            Assert.Equal("0123456789AB", offline.SerialNumber);
+            Assert.Equal("DJ00000005", offline.SerialNumber);
 
             // Plugged in again, it is the same device.
             this.colleague.Clear();
             SimulatedDevices.Plug(device);
             this.colleague.WaitForModel(m => m.Id == id && m.IsUsbConnected);
-            this.Settle();
+            this.Settle("DJ00000005");
             SimulatedDevices.Unplug(device.DevicePath);
             this.colleague.WaitForModel(m => m.Id == id && m.IsOffline);
 
             this.Send("RequestDeviceDataModelDeleteMessageBag", new RequestDeviceDataModelDeleteMessageBag { Id = id });
             this.colleague.WaitFor<DeleteDeviceDataModelMessageBag>(d => d.Id == id);
-            Assert.Null(this.cache.GetCachedDevice("0123456789AB"));
-            Assert.Empty(this.model.DevicePluginMergeService.DevicePlugins);
+            Assert.Null(this.cache.GetCachedDevice("DJ00000005"));
+            Assert.DoesNotContain(this.model.DevicePluginMergeService.DevicePlugins.ToList(), d => d.GetHashCode() == id);
         }
 
         [Fact]
         public void Removing_all_offline_devices_keeps_the_connected_ones()
         {
-            this.cache.Add(new CachedDevice("9876543210", "Cached handset") { VendorId = 0x0B0E, ProductId = Handset450, FirmwareVersion = "1.0.0", SupportsFirmwareVersion = true });
-            this.Start(Handset450, "0123456789AB");
-            var offline = this.WaitForDevice("9876543210");
+            this.cache.Add(new CachedDevice("DJ00000096", "Cached handset") { VendorId = 0x0B0E, ProductId = Handset450, FirmwareVersion = "1.0.0", SupportsFirmwareVersion = true });
+            this.Plug(Handset450, "DJ00000006", HandsetValues());
+            var offline = this.WaitForDevice("DJ00000096");
             Assert.True(offline.IsOffline);
             Assert.Equal("1.0.0", offline.FirmwareVersion);
-            this.WaitForDevice("0123456789AB");
+            this.WaitForDevice("DJ00000006");
 
             this.Send("RequestRemoveAllOfflineDevicesMessageBag", new RequestRemoveAllOfflineDevicesMessageBag());
             this.colleague.WaitFor<DeleteDeviceDataModelMessageBag>(d => d.Id == offline.Id);
-            Assert.Equal(new[] { "0123456789AB" }, this.cache.GetAll().Select(d => d.SerialNumber));
-            Assert.Equal(new[] { "0123456789AB" }, this.model.DevicePluginMergeService.DevicePlugins.Select(d => d.SerialNumber));
+            Assert.Null(this.cache.GetCachedDevice("DJ00000096"));
+            Assert.NotNull(this.cache.GetCachedDevice("DJ00000006"));
+            Assert.Contains(this.model.DevicePluginMergeService.DevicePlugins.ToList(), d => d.SerialNumber == "DJ00000006");
         }
 
         [Fact]
         public void The_communication_link_toggles_on_the_handset()
         {
-            var device = this.Start(Handset450, "0123456789AB");
-            var model = this.WaitForDevice("0123456789AB");
+            var device = this.Plug(Handset450, "DJ00000007", HandsetValues());
+            var model = this.WaitForDevice("DJ00000007");
             Assert.True(model.SupportsCommunicationLink);
             Assert.False(model.CommunicationLink);
 
@@ -197,8 +187,8 @@ namespace Tests.ShellDevices
         [Fact]
         public void A_password_reset_clears_the_password_of_a_base()
         {
-            var device = this.Start(Biz2400II, "123456789012", new Dictionary<int, string> { { 4, "Base audio" }, { 5016, new string('F', 32) }, { 5099, Text("Phone A") + "00" } });
-            var model = this.WaitForDevice("123456789012");
+            var device = this.Plug(Biz2400II, "DJ0000000008", new Dictionary<int, string> { { 4, "Base audio" }, { 5016, new string('F', 32) }, { 5099, Text("Phone A") + "00" } });
+            var model = this.WaitForDevice("DJ0000000008");
 
             this.Send("RequestResetPasswordMessageBag", new RequestResetPasswordMessageBag { Id = model.Id });
             this.WaitUntil(() => device.Values[5016] == new string('0', 32));
@@ -211,24 +201,18 @@ namespace Tests.ShellDevices
             return model.SettingsGroup.SelectMany(g => g.Settings).Single(s => s.Name == name);
         }
 
-        private SimulatedDevice Start(int productId, string serialNumber, Dictionary<int, string> values = null)
-        {
-            this.model = new ModelCollection(new MemoryGeneralSettings(), this.cache, new ShellEnvironment(), new MEFParts(this.partsFolder), this.usbScanner, new NoChildDevices());
-            return this.Plug(productId, serialNumber, values ?? HandsetValues());
-        }
-
         private DeviceDataModel WaitForDevice(string serialNumber)
         {
-            return this.colleague.WaitForModel(m => m.SerialNumber == serialNumber && m.SettingsGroup.Count > 0 || m.SerialNumber == serialNumber && m.IsOffline);
+            return this.colleague.WaitForModel(m => m.SerialNumber == serialNumber && (m.SettingsGroup.Count > 0 || m.IsOffline));
         }
 
         /// <summary>
-        /// Waits until the device cache has given every device its offline context and the work
+        /// Waits until the device cache has given the device its offline context and the work
         /// that followed is done, then forgets what was published so far.
         /// </summary>
-        private void Settle()
+        private void Settle(string serialNumber)
         {
-            this.WaitUntil(() => this.model.DevicePluginMergeService.DevicePlugins.ToList().All(d => d.HasContext(ContextType.OfflineContext)));
+            this.WaitUntil(() => this.model.DevicePluginMergeService.DevicePlugins.ToList().Any(d => d.SerialNumber == serialNumber && d.HasContext(ContextType.OfflineContext)));
             for (int i = 0; i < 2; i++)
             {
                 using (var done = new ManualResetEventSlim())
@@ -243,21 +227,20 @@ namespace Tests.ShellDevices
 
         private void Send<T>(string key, T bag)
         {
-            this.model.MediatorFacade.NotifyColleagues(key, bag);
+            ProgramModel.Send(key, bag);
         }
 
-        private XDocument WaitForFile(string file)
+        private XDocument WaitForFile()
         {
-            this.WaitUntil(() => File.Exists(file));
             XDocument document = null;
             this.WaitUntil(() =>
             {
                 try
                 {
-                    document = XDocument.Load(file);
+                    document = XDocument.Load(this.file);
                     return true;
                 }
-                catch (IOException)
+                catch (Exception exception) when (exception is IOException || exception is System.Xml.XmlException)
                 {
                     return false;
                 }
@@ -277,20 +260,9 @@ namespace Tests.ShellDevices
 
         public new void Dispose()
         {
-            if (this.model != null)
-            {
-                this.usbScanner.Dispose();
-                this.model.CheckForUpdateService.Stop();
-                this.model.WorkQueue.Stop();
-                foreach (object colleague in new object[] { this.model.DomainService, this.model.NpsService, this.model.ErrorReportingService, this.model.SoftphoneIntegrationService, this.model.CheckForUpdateService, this.model.BleDongleFeature })
-                {
-                    this.model.MediatorFacade.Unregister(colleague);
-                }
-            }
-
             this.colleague.Dispose();
             base.Dispose();
-            Directory.Delete(this.partsFolder, true);
+            File.Delete(this.file);
         }
 
         /// <summary>
@@ -369,96 +341,6 @@ namespace Tests.ShellDevices
             private void OnError(ReportEndUserErrorMessageBag bag) => this.Add(bag);
         }
 
-        private class NoChildDevices : IChildDeviceScanner
-        {
-            public event ChildDevicesChangedHandler ChildDeviceConnected { add { } remove { } }
-
-            public event ChildDevicesChangedHandler ChildDeviceDisconnected { add { } remove { } }
-
-            public IEnumerable<ChildDeviceInfo> ConnectedChildDevices => new ChildDeviceInfo[0];
-        }
-
         #endregion
-    }
-
-    /// <summary>
-    /// The general settings store, in memory.
-    /// </summary>
-    internal class MemoryGeneralSettings : IGeneralSettingsAccess
-    {
-        private readonly Dictionary<string, GeneralSetting> settings = new Dictionary<string, GeneralSetting>();
-
-        public GeneralSetting[] GetAll() => this.settings.Values.ToArray();
-
-        public void Add(GeneralSetting setting) => this.settings[setting.Name] = setting;
-
-        public void Delete(GeneralSetting setting) => this.settings.Remove(setting.Name);
-
-        public void Update(GeneralSetting setting) => this.settings[setting.Name] = setting;
-
-        public GeneralSetting GetGeneralSetting(string name) => this.settings.TryGetValue(name, out var setting) ? setting : null;
-    }
-
-    /// <summary>
-    /// The device cache, in memory, with the events of the database's access class.
-    /// </summary>
-    internal class MemoryCachedDevices : ICachedDeviceAccess
-    {
-        private readonly List<CachedDevice> devices = new List<CachedDevice>();
-
-        public event DeviceRepositoryChangedHandler DeviceAdded;
-
-        public event DeviceRepositoryChangedHandler DeviceDeleted;
-
-        public event DeviceRepositoryChangedHandler DeviceUpdated;
-
-        public CachedDevice[] GetAll()
-        {
-            lock (this.devices)
-            {
-                return this.devices.ToArray();
-            }
-        }
-
-        public void Add(CachedDevice device)
-        {
-            lock (this.devices)
-            {
-                if (this.devices.Any(d => d.SerialNumber == device.SerialNumber))
-                {
-                    return;
-                }
-
-                this.devices.Add(device);
-            }
-
-            this.DeviceAdded?.Invoke(device);
-        }
-
-        public void Delete(CachedDevice device) => this.DeleteCachedDevice(device.SerialNumber);
-
-        public void Update(CachedDevice device)
-        {
-            if (this.GetAll().Contains(device))
-            {
-                this.DeviceUpdated?.Invoke(device);
-            }
-        }
-
-        public CachedDevice GetCachedDevice(string serialNumber) => this.GetAll().FirstOrDefault(d => d.SerialNumber == serialNumber);
-
-        public void DeleteCachedDevice(string serialNumber)
-        {
-            var device = this.GetCachedDevice(serialNumber);
-            if (device != null)
-            {
-                lock (this.devices)
-                {
-                    this.devices.Remove(device);
-                }
-
-                this.DeviceDeleted?.Invoke(device);
-            }
-        }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using FenlarioHidDevice;
 using FenlarioTelephonyApi;
 using Microsoft.Win32;
@@ -194,7 +193,7 @@ namespace Tests.Softphone
         }
 
         [Fact]
-        public void StopClosesTheWindowAndResetsTheDndItSet()
+        public void StopReleasesTheHeadsetAndResetsTheDndItSet()
         {
             var session = new SkypeSession();
             session.Part.SetPresenceEnabled = true;
@@ -202,13 +201,15 @@ namespace Tests.Softphone
             session.Headset.ReportState(StateId.Ringer, true);
             SkypeSession.Wait(() => session.Client.UserStatus == "DND", "DND while busy");
             Thread.Sleep(300); // the driver reads Skype's USERSTATUS DND reply
-            var window = session.Client.AttachedWindow;
-            Assert.NotNull(Control.FromHandle(window));
 
             session.Part.Stop();
             Assert.False(session.Part.IsStarted);
             SkypeSession.Wait(() => session.Client.UserStatus == "ONLINE", "presence reset");
-            SkypeSession.Wait(() => Control.FromHandle(window) == null, "window closed");
+            Assert.Equal("", session.Part.CallControlDevice);
+            // A call that Skype rings now no longer reaches the headset.
+            session.Client.IncomingCall(44, "carol", "Carol");
+            Thread.Sleep(300);
+            Assert.False(session.Headset.Ringer || session.Headset.IsLocked);
             session.Headset.ReportState(StateId.Ringer, false);
             session.Client.Dispose();
             SimulatedDevices.Unplug(session.Device.DevicePath);

@@ -88,7 +88,7 @@ namespace Shell.Domain.Model.DevicePluginMergeService
         /// </summary>
         public void AddContext(IDevicePlugin devicePlugin, ContextType contextType)
         {
-            this.RemoveContext(contextType);
+            this.DetachContext(contextType);
 
             lock (this.contexts)
             {
@@ -113,24 +113,7 @@ namespace Shell.Domain.Model.DevicePluginMergeService
         /// </summary>
         public void RemoveContext(ContextType contextType)
         {
-            IDevicePlugin devicePlugin;
-            lock (this.contexts)
-            {
-                if (!this.contexts.TryGetValue(contextType, out devicePlugin))
-                {
-                    return;
-                }
-
-                this.contexts.Remove(contextType);
-            }
-
-            if (contextType != ContextType.WirelessEnablerContext)
-            {
-                devicePlugin.PropertyChanged -= this.OnContextPropertyChanged;
-                devicePlugin.ExceptionFromWorkerThread -= this.OnContextExceptionFromWorkerThread;
-            }
-
-            if (contextType == ContextType.UsbContext)
+            if (this.DetachContext(contextType) && contextType == ContextType.UsbContext)
             {
                 this.UpdateCachedInstance(model => model.LastDateUsbDisconnected = DateTime.Now);
             }
@@ -793,13 +776,38 @@ namespace Shell.Domain.Model.DevicePluginMergeService
         {
             foreach (ContextType contextType in Enum.GetValues(typeof(ContextType)))
             {
-                this.RemoveContext(contextType);
+                this.DetachContext(contextType);
             }
         }
 
         #endregion
 
         #region Private methods
+
+        /// <summary>
+        /// Empties one context and stops passing on its plugin's events; false when it was empty.
+        /// </summary>
+        private bool DetachContext(ContextType contextType)
+        {
+            IDevicePlugin devicePlugin;
+            lock (this.contexts)
+            {
+                if (!this.contexts.TryGetValue(contextType, out devicePlugin))
+                {
+                    return false;
+                }
+
+                this.contexts.Remove(contextType);
+            }
+
+            if (contextType != ContextType.WirelessEnablerContext)
+            {
+                devicePlugin.PropertyChanged -= this.OnContextPropertyChanged;
+                devicePlugin.ExceptionFromWorkerThread -= this.OnContextExceptionFromWorkerThread;
+            }
+
+            return true;
+        }
 
         /// <summary>
         /// The device's own contexts that are present, in serving order.
