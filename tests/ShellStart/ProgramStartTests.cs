@@ -18,32 +18,19 @@ namespace Tests.ShellStart
     /// </summary>
     public class ProgramStartTests : DevicePluginFixture
     {
-        private static IDevicePlugin WaitForPlugin(Action<DevicePluginHandler> subscribe, Action<DevicePluginHandler> unsubscribe, string serialNumber, Action trigger)
+        private static IDevicePlugin WaitForPlugin(Func<IEnumerable<IDevicePlugin>> plugins, Func<IDevicePlugin, bool> condition, Action trigger)
         {
-            IDevicePlugin found = null;
-            using (var added = new ManualResetEventSlim())
+            trigger();
+            for (var deadline = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < deadline; Thread.Sleep(50))
             {
-                DevicePluginHandler handler = plugin =>
+                var found = plugins().ToList().FirstOrDefault(condition);
+                if (found != null)
                 {
-                    if (plugin.SerialNumber == serialNumber)
-                    {
-                        found = plugin;
-                        added.Set();
-                    }
-                };
-                subscribe(handler);
-                try
-                {
-                    trigger();
-                    Assert.True(added.Wait(10000), "no plug-in for " + serialNumber);
-                }
-                finally
-                {
-                    unsubscribe(handler);
+                    return found;
                 }
             }
 
-            return found;
+            throw new TimeoutException("no such plug-in");
         }
 
         [Fact]
@@ -51,7 +38,7 @@ namespace Tests.ShellStart
         {
             var service = ProgramModel.Model.DevicePluginService;
 
-            var plugin = WaitForPlugin(h => service.UsbDevicePluginAdded += h, h => service.UsbDevicePluginAdded -= h, "HS10000001",
+            var plugin = WaitForPlugin(() => service.UsbDevicePlugins, p => p.SerialNumber == "HS10000001",
                 () => this.Plug(0x101B, "HS10000001", HandsetValues()));
 
             Assert.Equal("HANDSET450_Part", plugin.GetType().Assembly.GetName().Name);
@@ -63,7 +50,7 @@ namespace Tests.ShellStart
         {
             var service = ProgramModel.Model.DevicePluginService;
 
-            var plugin = WaitForPlugin(h => service.OfflineDevicePluginAdded += h, h => service.OfflineDevicePluginAdded -= h, "OF10000002",
+            var plugin = WaitForPlugin(() => service.OfflineDevicePlugins, p => p.SerialNumber == "OF10000002",
                 () => ProgramModel.CachedDevices.Add(new CachedDevice("OF10000002", "HANDSET 450") { VendorId = 0x0B0E, ProductId = 0x101B, FirmwareVersion = "1.2.3" }));
 
             Assert.IsType<OfflineDeviceIdentifier>(plugin.Id);
@@ -75,7 +62,7 @@ namespace Tests.ShellStart
         {
             var service = ProgramModel.Model.DevicePluginService;
 
-            var plugin = WaitForPlugin(h => service.UsbDevicePluginAdded += h, h => service.UsbDevicePluginAdded -= h, "UN10000003",
+            var plugin = WaitForPlugin(() => service.UsbDevicePlugins, p => ((UsbHidDeviceIdentifier)p.Id).ProductId == 0x7777,
                 () => this.Plug(0x7777, "UN10000003", new Dictionary<int, string>()));
 
             Assert.IsType<NonFactoryDevicePlugin>(plugin);

@@ -23,9 +23,24 @@ namespace Tests.Support
 
         public static readonly RecordingEnvironment Environment = new RecordingEnvironment();
 
-        private static readonly Lazy<ModelCollection> model = new Lazy<ModelCollection>(() => new ModelCollection(
+        private static readonly Lazy<ModelCollection> model = new Lazy<ModelCollection>(() =>
+        {
+            // WPF registers the pack scheme at start-up; the plug-ins' image URIs need it.
+            if (!UriParser.IsKnownScheme("pack"))
+            {
+                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+            }
+
+            // No Skype client is installed on this machine: a value left by the softphone tests goes.
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Skype\Phone", true))
+            {
+                key?.DeleteValue("SkypePath", false);
+            }
+
+            return new ModelCollection(
             GeneralSettings, CachedDevices, Environment, new MEFParts(AppDomain.CurrentDomain.BaseDirectory),
-            new UsbDeviceScanner.UsbDeviceScanner(), new ChildDeviceScanner.ChildDeviceScanner()));
+            new UsbDeviceScanner.UsbDeviceScanner(), new ChildDeviceScanner.ChildDeviceScanner());
+        });
 
         public static ModelCollection Model => model.Value;
 
