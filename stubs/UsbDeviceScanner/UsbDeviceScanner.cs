@@ -1,7 +1,9 @@
 // Stand-in for the maker's USB device scanner (Windows device enumeration and arrival/removal
 // notifications): reports the maker's HID devices among the simulated devices of
 // FenlarioHidDevice.SimulatedDevices, i.e. those with the maker's vendor id that are on their own
-// USB port (no ParentSerialNumber) and not in a DFU mode (no "DfuMode" state).
+// USB port (no ParentSerialNumber) and not in a DFU mode (no "DfuMode" state). A device with a
+// telephony side (the "Telephony" state of FenlarioTelephonyApi's stand-in) also has a telephony
+// collection (usage page 0x0B) at its path.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,6 +20,7 @@ namespace UsbDeviceScanner
     {
         internal const int FENLARIO_USB_VID = 0x0B0E;
         private const int VENDOR_DEFINED_USAGE_PAGE = 0xFF00;
+        private const int TELEPHONY_USAGE_PAGE = 0x0B;
 
         private readonly object startLock = new object();
         private BlockingCollection<Action> notifications;
@@ -90,6 +93,24 @@ namespace UsbDeviceScanner
                 MainUsagePageName = "Vendor-defined",
                 ParentDeviceInstanceId = instanceId
             });
+            lock (device.States)
+            {
+                if (device.States.ContainsKey("Telephony"))
+                {
+                    deviceInfo.TopLevelCollections.Add(new UsbHidDeviceInterfaceInfo
+                    {
+                        Name = device.ProductName,
+                        DevicePath = device.DevicePath,
+                        VendorId = device.VendorId,
+                        ProductId = device.ProductId,
+                        FirmwareVersion = firmwareVersion,
+                        SerialNumber = device.SerialNumber,
+                        MainUsagePage = TELEPHONY_USAGE_PAGE,
+                        MainUsagePageName = "Telephony",
+                        ParentDeviceInstanceId = instanceId
+                    });
+                }
+            }
             return deviceInfo;
         }
 

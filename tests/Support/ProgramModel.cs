@@ -95,6 +95,39 @@ namespace Tests.Support
         [MediatorMessageSink("ReportErrorsMessageBag")]
         private void ReportErrors(object bag) => this.Add("ReportErrorsMessageBag", bag);
 
+        [MediatorMessageSink("ReportDiagnosticReportErrorMessageBag")]
+        private void ReportDiagnosticReportError(object bag) => this.Add("ReportDiagnosticReportErrorMessageBag", bag);
+
+        [MediatorMessageSink("UpdateProductUpdateInfosMessageBag")]
+        private void UpdateProductUpdateInfos(object bag) => this.Add("UpdateProductUpdateInfosMessageBag", bag);
+
+        [MediatorMessageSink("ReportCheckForUpdatesErrorMessageBag")]
+        private void ReportCheckForUpdatesError(object bag) => this.Add("ReportCheckForUpdatesErrorMessageBag", bag);
+
+        [MediatorMessageSink("ReportLaunchFwuFailedMessageBag")]
+        private void ReportLaunchFwuFailed(object bag) => this.Add("ReportLaunchFwuFailedMessageBag", bag);
+
+        [MediatorMessageSink("UpdateBleDongleInfoMessageBag")]
+        private void UpdateBleDongleInfo(object bag) => this.Add("UpdateBleDongleInfoMessageBag", bag);
+
+        [MediatorMessageSink("BluetoothDeviceScannerDeviceSearchResultMessageBag")]
+        private void BluetoothDeviceScannerDeviceSearchResult(object bag) => this.Add("BluetoothDeviceScannerDeviceSearchResultMessageBag", bag);
+
+        [MediatorMessageSink("ReportEndUserErrorMessageBag")]
+        private void ReportEndUserError(object bag) => this.Add("ReportEndUserErrorMessageBag", bag);
+
+        [MediatorMessageSink("ReportStartDirectUpdateProcedureErrorMessageBag")]
+        private void ReportStartDirectUpdateProcedureError(object bag) => this.Add("ReportStartDirectUpdateProcedureErrorMessageBag", bag);
+
+        [MediatorMessageSink("ReportShowDirectReleaseNoteErrorMessageBag")]
+        private void ReportShowDirectReleaseNoteError(object bag) => this.Add("ReportShowDirectReleaseNoteErrorMessageBag", bag);
+
+        [MediatorMessageSink("UpdateConfigurationMessageBag")]
+        private void UpdateConfiguration(object bag) => this.Add("UpdateConfigurationMessageBag", bag);
+
+        [MediatorMessageSink("UpdateNpsProductInfoMessageBag")]
+        private void UpdateNpsProductInfo(object bag) => this.Add("UpdateNpsProductInfoMessageBag", bag);
+
         private void Add(string key, object bag)
         {
             lock (this.bags)

@@ -23,6 +23,15 @@ namespace Shell
 
             this.MainWindow = new MainWindow();
             this.MainWindow.Show();
+            this.trayIcon = new TrayIcon();
         }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            this.trayIcon?.Dispose();
+            base.OnExit(e);
+        }
+
+        private TrayIcon trayIcon;
     }
 }

@@ -84,6 +84,20 @@ namespace Shell.Application.ViewModel
                 RaisePropertyChanged("NoOfUpdatesAvailable");
             }
         }
+
+        /// <summary>
+        /// The rating prompt (Yes / No / Remind me later) is shown from ShowNpsDashboardMessageBag
+        /// until one of its answers is given.
+        /// </summary>
+        public bool ShowNpsNotification
+        {
+            get { return mShowNpsNotification; }
+            private set
+            {
+                mShowNpsNotification = value;
+                RaisePropertyChanged("ShowNpsNotification");
+            }
+        }
         
         public DashboardViewModel(IWin32Service win32Service, IMediatorFacade mediatorFacade)
         {
@@ -228,6 +242,12 @@ namespace Shell.Application.ViewModel
             }, updateMessageBag);
         }
 
+        [MediatorMessageSink("ShowNpsDashboardMessageBag")]
+        void ShowNpsDashboardMessageBag(ShowNpsDashboardMessageBag showNpsDashboardMessageBag)
+        {
+            operation.Post(a => ShowNpsNotification = true, showNpsDashboardMessageBag);
+        }
+
 
 
 
@@ -283,6 +303,7 @@ namespace Shell.Application.ViewModel
         
         private void NpsNo()
         {
+            ShowNpsNotification = false;
             Task
                 .Factory
                 .StartNew(() =>
@@ -305,6 +326,7 @@ namespace Shell.Application.ViewModel
         
         private void NpsRemindMeLater()
         {
+            ShowNpsNotification = false;
             Task
                 .Factory
                 .StartNew(() =>
@@ -330,6 +352,7 @@ namespace Shell.Application.ViewModel
         /// </summary>
         private void NpsYes()
         {
+            ShowNpsNotification = false;
             Task
                 .Factory
                 .StartNew(() =>
@@ -354,6 +377,7 @@ namespace Shell.Application.ViewModel
 
         bool mShowDashboard;
         bool mShowUpdateNotification;
+        bool mShowNpsNotification;
         private int mNoOfUpdatesAvailable;
         string mTitle;
         readonly IWin32Service win32Service;

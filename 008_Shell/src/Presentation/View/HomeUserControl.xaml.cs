@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
+using System.Windows.Threading;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using Shell.Foundation;
@@ -48,6 +49,25 @@ namespace Shell.Presentation.View
                               };
 
             SetBinding(IsModalDialogShownProperty, binding);
+
+            // The view models send these when a device page or a menu page is shown.
+            Messenger.Default.Register<string>(this, "DeviceBarGotFocus", this.DeviceBarGotFocus);
+            foreach (var token in new[] { "HelpViewGotFocus", "BluetoothViewGotFocus", "SettingsViewGotFocus", "UpdatesViewGotFocus", "FeedbackViewGotFocus" })
+            {
+                Messenger.Default.Register<string>(this, token, this.ViewGotFocus);
+            }
+        }
+
+        private void DeviceBarGotFocus(string message)
+        {
+            // Once the new page is laid out.
+            Dispatcher.BeginInvoke(new Action(() => ThumbnailList.Focus()), DispatcherPriority.Loaded);
+        }
+
+        private void ViewGotFocus(string message)
+        {
+            // The page takes the keyboard focus at its first element.
+            Dispatcher.BeginInvoke(new Action(() => CurrentContentControl.MoveFocus(TraversalRequest)), DispatcherPriority.Loaded);
         }
 
         private static void OnIsModalDialogShownChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -503,6 +503,38 @@ namespace Shell.Application.ViewModel.Menu
                 },
                 messageBag);
         }
+
+        /// <summary>
+        /// The browser for the application update could not be started: the error is shown.
+        /// </summary>
+        [MediatorMessageSink("ReportStartDirectUpdateProcedureErrorMessageBag")]
+        private void ReportStartDirectUpdateProcedureErrorMessageBag(ReportStartDirectUpdateProcedureErrorMessageBag messageBag)
+        {
+            this.operation.Post(
+                post => Messenger.Default.Send(
+                    new HomeUserControlViewModel.ErrorMessageRequest(
+                        messageBag.Error.Title,
+                        messageBag.Error.Description,
+                        HomeUserControlViewModel.ErrorMessageRequest.SeverityLevel.Critical),
+                    "ShowErrorMessage"),
+                messageBag);
+        }
+
+        /// <summary>
+        /// The browser for the release notes could not be started: the error is shown.
+        /// </summary>
+        [MediatorMessageSink("ReportShowDirectReleaseNoteErrorMessageBag")]
+        private void ReportShowDirectReleaseNoteErrorMessageBag(ReportShowDirectReleaseNoteErrorMessageBag messageBag)
+        {
+            this.operation.Post(
+                post => Messenger.Default.Send(
+                    new HomeUserControlViewModel.ErrorMessageRequest(
+                        messageBag.Error.Title,
+                        messageBag.Error.Description,
+                        HomeUserControlViewModel.ErrorMessageRequest.SeverityLevel.Critical),
+                    "ShowErrorMessage"),
+                messageBag);
+        }
         #endregion
 
         /// <summary>

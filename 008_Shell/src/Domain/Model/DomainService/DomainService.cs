@@ -1175,6 +1175,13 @@ namespace Shell.Domain.Model.DomainService
             workQueue.AddWork(action);
         }
 
+        [MediatorMessageSink("CancelProgressMessageBag")]
+        private void CancelProgress(CancelProgressMessageBag bag)
+        {
+            // The progress dialog's Cancel stops the running apply, as the apply dialog's does.
+            RequestCancelDuringApply(null);
+        }
+
         [MediatorMessageSink("RequestProductNameMessageBag")]
         private void RequestProductName(RequestProductNameMessageBag bag)
         {

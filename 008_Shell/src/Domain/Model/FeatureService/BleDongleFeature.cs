@@ -160,7 +160,7 @@ namespace Shell.Domain.Model.FeatureService
 
                     // Child devices are removed here directly rather than through the work queue,
                     // while the scanner's pairing list can still be read.
-                    this.devicePluginService.RemoveBluetoothDevice(this.BuildChildDeviceInfo(pairedDevice, true), true);
+                    this.devicePluginService.RemoveBluetoothDevice(this.BuildChildDeviceInfo(pairedDevice, true), false);
                 }
 
                 // Every subscription made in AddDevicePlugin must be undone here. Otherwise a
@@ -630,7 +630,7 @@ namespace Shell.Domain.Model.FeatureService
                     if (foundPlugin != null)
                     {
                         foundPlugin.SupportsConnectToBleEnabler = false;
-                        this.devicePluginService.RemoveBluetoothDevice(childDeviceInfo, true);
+                        this.devicePluginService.RemoveBluetoothDevice(childDeviceInfo, false);
                     }
 
                     this.CollectAndSendBleDongleInfo();
@@ -687,7 +687,7 @@ namespace Shell.Domain.Model.FeatureService
                             foundPlugin.SupportsConnectToBleEnabler = true;
                             foundPlugin.IsBleEnablerConnectable = true;
                         }
-                        this.devicePluginService.RemoveBluetoothDevice(childDeviceInfo, true);
+                        this.devicePluginService.RemoveBluetoothDevice(childDeviceInfo, false);
                     }
 
                     this.CollectAndSendBleDongleInfo();
