@@ -128,7 +128,7 @@ namespace Tests.ShellSettings
                     });
                 }
 
-                recorder.WaitFor<UpdateConfigurationMessageBag>("UpdateConfigurationMessageBag", b => b.AutoCheckForUpdates && b.EnablePresence == before.EnablePresence);
+                recorder.WaitFor<UpdateConfigurationMessageBag>("UpdateConfigurationMessageBag", b => b.AutoCheckForUpdates && b.IntroShownForVersion == model.Configuration.ProductVersion);
                 Assert.NotNull(UpdateTimer(model.CheckForUpdateService));
                 Assert.Equal(model.Configuration.ProductVersion.ToString(), Stored(ProgramModel.GeneralSettings, "IntroShownForVersion"));
             }
