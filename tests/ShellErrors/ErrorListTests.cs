@@ -33,7 +33,7 @@ namespace Tests.ShellErrors
 
                 // A main window opened afterwards asks for the errors kept so far.
                 var facade = new MediatorFacade();
-                var viewModel = new MainViewViewModel(null, facade);
+                var viewModel = Construct(() => new MainViewViewModel(null, facade));
                 try
                 {
                     WaitUntil(() => viewModel.ShowErrors && viewModel.Errors.ToList().Any(e => e.Title == "RequestSetAudiolink" && e.Critical && e.Exception is NotSupportedException), "the error in the list");
@@ -58,6 +58,25 @@ namespace Tests.ShellErrors
             ProgramModel.Send("RequestOpenLogFileMessageBag", new RequestOpenLogFileMessageBag());
 
             Assert.Equal(before + 1, ProgramModel.Environment.Calls.Count(c => c == "OpenLogFile"));
+        }
+
+        /// <summary>
+        /// The view model posts through an AsyncOperation started on the context current at its
+        /// construction and never completed; xunit's test context would wait for it, so it is
+        /// built on a plain context (posts go to the thread pool).
+        /// </summary>
+        private static T Construct<T>(Func<T> create)
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            try
+            {
+                return create();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
         }
 
         internal static void WaitUntil(Func<bool> condition, string what)

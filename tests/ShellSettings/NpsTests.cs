@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Shell.Application.ViewModel;
 using Shell.Domain.DataTransferObjects;
 using Shell.Domain.Model.Configuration;
@@ -59,7 +60,9 @@ namespace Tests.ShellSettings
             var prompt = new Prompt(daysSinceLastAnswer: 20);
             try
             {
-                var dashboard = new DashboardViewModel(null, prompt.Bus);
+                // Built where no synchronization context is current (not xunit's, which would wait
+                // for the view model's never-completed AsyncOperation), so its posts run on the pool.
+                var dashboard = Task.Run(() => new DashboardViewModel(null, prompt.Bus)).Result;
                 prompt.Devices.Add(prompt.DeviceUsedFor(30, "NPS0000002"));
                 prompt.Queue.Drain();
                 Assert.Contains(prompt.Bus.All<UpdateNpsProductInfoMessageBag>("UpdateNpsProductInfoMessageBag"), b => b.NpsDeviceInfo.Any(d => d.Esn == "NPS0000002"));

@@ -78,13 +78,14 @@ namespace Shell.Domain.Model {
 		public INpsService NpsService { get; private set; }
 
 		/// <summary>
-		/// The database file lives under |DataDirectory|, the roaming application data folder, in
-		/// the folder that the diagnostic report reads; both are set before the first context opens.
+		/// |DataDirectory| is the roaming application data folder. The diagnostic report reads the
+		/// files of Fenlario\Direct there; the database files, which the database server keeps open,
+		/// live in its Database folder. Both are set before the first context opens.
 		/// </summary>
 		private static IGeneralSettingsAccess CreateGeneralSettingsAccess() {
 			string applicationData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
 			AppDomain.CurrentDomain.SetData("DataDirectory", applicationData);
-			Directory.CreateDirectory(Path.Combine(applicationData, @"Fenlario\Direct"));
+			Directory.CreateDirectory(Path.Combine(applicationData, @"Fenlario\Direct\Database"));
 			return new GeneralSettingsAccess();
 		}
 	}
