@@ -21,6 +21,12 @@ namespace Shell
             Logger.Write("[Start]", "RI");
             Boot.Initialize();
 
+            // A program that is not Visible runs silently: no window and no tray icon.
+            if (!Boot.Model.Configuration.Visible)
+            {
+                return;
+            }
+
             this.MainWindow = new MainWindow();
             this.MainWindow.Show();
             this.trayIcon = new TrayIcon();

@@ -16,6 +16,11 @@ namespace Shell.Application
             get { return (ViewModelLocator)System.Windows.Application.Current.FindResource("Locator"); }
         }
 
+        public static IModelCollection Model
+        {
+            get { return model; }
+        }
+
         public static void Initialize()
         {
             model = new ModelCollection();
