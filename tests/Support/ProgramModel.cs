@@ -37,6 +37,10 @@ namespace Tests.Support
                 key?.DeleteValue("SkypePath", false);
             }
 
+            // The test run ends by unloading its application domain, which waits for the
+            // domain's threads: the work queue's thread ends as the program's does, by Stop.
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => model.Value.WorkQueue.Stop();
+
             return new ModelCollection(
             GeneralSettings, CachedDevices, Environment, new MEFParts(AppDomain.CurrentDomain.BaseDirectory),
             new UsbDeviceScanner.UsbDeviceScanner(), new ChildDeviceScanner.ChildDeviceScanner());
