@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DevicePluginInterface;
@@ -232,14 +234,14 @@ namespace Tests.ShellUpdates
         {
             public readonly ConcurrentDictionary<string, string> Files = new ConcurrentDictionary<string, string>();
             private readonly List<string> requests = new List<string>();
-            private readonly HttpListener listener = new HttpListener();
+            private readonly TcpListener listener;
             private readonly Timer lifetime;
 
             public UpdateServer()
             {
                 this.Url = ConfigurationManager.AppSettings["FirmwareUpdateCheckUrlPath"];
                 Assert.Equal(this.Url + "versionInfo.xml", ConfigurationManager.AppSettings["ApplicationUpdateCheckUrl"]);
-                this.listener.Prefixes.Add(this.Url);
+                this.listener = new TcpListener(IPAddress.Loopback, new Uri(this.Url).Port);
                 this.listener.Start();
                 new Thread(this.Serve) { IsBackground = true }.Start();
                 this.lifetime = new Timer(_ => this.Dispose(), null, 60000, Timeout.Infinite);
@@ -252,26 +254,39 @@ namespace Tests.ShellUpdates
                 get { lock (this.requests) { return this.requests.ToList(); } }
             }
 
+            /// <summary>
+            /// Answers one HTTP GET per connection (HTTP/1.1, "Connection: close").
+            /// </summary>
             private void Serve()
             {
                 try
                 {
                     while (true)
                     {
-                        var context = this.listener.GetContext();
-                        lock (this.requests)
+                        using (var client = this.listener.AcceptTcpClient())
+                        using (var stream = client.GetStream())
                         {
-                            this.requests.Add(context.Request.Url.PathAndQuery);
-                        }
+                            var reader = new StreamReader(stream, Encoding.ASCII);
+                            string target = reader.ReadLine().Split(' ')[1];
+                            while (!string.IsNullOrEmpty(reader.ReadLine()))
+                            {
+                            }
 
-                        string file;
-                        context.Response.StatusCode = this.Files.TryGetValue(context.Request.Url.AbsolutePath, out file) ? 200 : 404;
-                        var body = Encoding.UTF8.GetBytes(file ?? "");
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
+                            lock (this.requests)
+                            {
+                                this.requests.Add(target);
+                            }
+
+                            string file;
+                            bool found = this.Files.TryGetValue(target.Split('?')[0], out file);
+                            var body = Encoding.UTF8.GetBytes(file ?? "");
+                            var head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n", found ? "200 OK" : "404 Not Found", body.Length));
+                            stream.Write(head, 0, head.Length);
+                            stream.Write(body, 0, body.Length);
+                        }
                     }
                 }
-                catch (Exception exception) when (exception is HttpListenerException || exception is ObjectDisposedException || exception is InvalidOperationException)
+                catch (Exception exception) when (exception is SocketException || exception is IOException || exception is ObjectDisposedException || exception is InvalidOperationException)
                 {
                 }
             }
@@ -279,7 +294,7 @@ namespace Tests.ShellUpdates
             public void Dispose()
             {
                 this.lifetime?.Dispose();
-                this.listener.Close();
+                this.listener.Stop();
             }
         }
 
