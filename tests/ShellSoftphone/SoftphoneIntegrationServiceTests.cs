@@ -73,12 +73,13 @@ namespace Tests.ShellSoftphone
                 configuration.SaveGeneralSettings(settings);
                 headset.ReportState(StateId.Ringer, true);
                 Wait(() => client.UserStatus == "DND", "DND while busy");
+                Thread.Sleep(1000); // the driver reads Skype's USERSTATUS DND reply
                 headset.ReportState(StateId.Ringer, false);
                 Wait(() => client.UserStatus == "ONLINE", "online when idle");
 
                 headset.ReportState(StateId.Ringer, true);
                 Wait(() => client.UserStatus == "DND", "DND while busy again");
-                Thread.Sleep(300); // the driver reads Skype's USERSTATUS DND reply
+                Thread.Sleep(1000); // the driver reads Skype's USERSTATUS DND reply
 
                 // Stop runs on the queue: the window closes and the DND that presence set goes.
                 service.Stop();

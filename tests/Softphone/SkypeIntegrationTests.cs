@@ -181,6 +181,7 @@ namespace Tests.Softphone
                 session.Part.SetPresenceEnabled = true;
                 headset.ReportState(StateId.Ringer, true);
                 SkypeSession.Wait(() => session.Client.UserStatus == "DND", "DND while busy");
+                Thread.Sleep(1000); // the driver reads Skype's USERSTATUS DND reply
                 headset.ReportState(StateId.Ringer, false);
                 SkypeSession.Wait(() => session.Client.UserStatus == "ONLINE", "online when idle");
 
@@ -200,7 +201,7 @@ namespace Tests.Softphone
             session.WaitForCommand("GET USERSTATUS");
             session.Headset.ReportState(StateId.Ringer, true);
             SkypeSession.Wait(() => session.Client.UserStatus == "DND", "DND while busy");
-            Thread.Sleep(300); // the driver reads Skype's USERSTATUS DND reply
+            Thread.Sleep(1000); // the driver reads Skype's USERSTATUS DND reply
 
             session.Part.Stop();
             Assert.False(session.Part.IsStarted);
