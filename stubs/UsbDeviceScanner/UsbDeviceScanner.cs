@@ -81,7 +81,7 @@ namespace UsbDeviceScanner
             string instanceId = string.Format(@"USB\VID_{0:X4}&PID_{1:X4}\{2}", device.VendorId, device.ProductId, device.SerialNumber);
 
             var deviceInfo = new UsbHidDeviceInfo(device.VendorId, device.ProductId, device.ProductName, firmwareVersion, device.SerialNumber, instanceId);
-            deviceInfo.TopLevelCollections.Add(new UsbHidDeviceInterfaceInfo
+            Func<int, string, UsbHidDeviceInterfaceInfo> collection = (usagePage, usagePageName) => new UsbHidDeviceInterfaceInfo
             {
                 Name = device.ProductName,
                 DevicePath = device.DevicePath,
@@ -89,26 +89,16 @@ namespace UsbDeviceScanner
                 ProductId = device.ProductId,
                 FirmwareVersion = firmwareVersion,
                 SerialNumber = device.SerialNumber,
-                MainUsagePage = VENDOR_DEFINED_USAGE_PAGE,
-                MainUsagePageName = "Vendor-defined",
+                MainUsagePage = usagePage,
+                MainUsagePageName = usagePageName,
                 ParentDeviceInstanceId = instanceId
-            });
+            };
+            deviceInfo.TopLevelCollections.Add(collection(VENDOR_DEFINED_USAGE_PAGE, "Vendor-defined"));
             lock (device.States)
             {
                 if (device.States.ContainsKey("Telephony"))
                 {
-                    deviceInfo.TopLevelCollections.Add(new UsbHidDeviceInterfaceInfo
-                    {
-                        Name = device.ProductName,
-                        DevicePath = device.DevicePath,
-                        VendorId = device.VendorId,
-                        ProductId = device.ProductId,
-                        FirmwareVersion = firmwareVersion,
-                        SerialNumber = device.SerialNumber,
-                        MainUsagePage = TELEPHONY_USAGE_PAGE,
-                        MainUsagePageName = "Telephony",
-                        ParentDeviceInstanceId = instanceId
-                    });
+                    deviceInfo.TopLevelCollections.Add(collection(TELEPHONY_USAGE_PAGE, "Telephony"));
                 }
             }
             return deviceInfo;
