@@ -298,13 +298,14 @@ namespace Evolve75e_Part
         public Exception Exception { get; private set; }
 
         /// <summary>
-        /// Returns at once; the apply runs on the work queue and reports 0 % at its start and
-        /// 100 % at its end, with Exception set when it failed.
+        /// Returns at once; the apply runs on the work queue and reports once, 100 % at its end,
+        /// with Exception set when it failed. The program opens its dialog at 0 % itself.
         /// </summary>
         public void BeginApplySettings()
         {
             Exception = null;
-            ReportProgress(0, "Applying settings");
+            progressInPercentage = 0;
+            progressMessage = "Applying settings";
             workQueue.AddWork(() =>
             {
                 try
@@ -328,9 +329,9 @@ namespace Evolve75e_Part
         #region Helpers
         private void ReportProgress(int percent, string message)
         {
+            // One notification a step: the program handles either name as the same step.
             progressMessage = message;
             progressInPercentage = percent;
-            NotifyPropertyChanged("ProgressMessage");
             NotifyPropertyChanged("ProgressInPercentage");
         }
 

@@ -13,6 +13,7 @@ using Shell.Domain.Types.DeviceSettings;
 using Shell.Technical_Services.Messaging;
 using Tests.DevicePlugins;
 using Tests.Support;
+using UsbHidDevice;
 using Xunit;
 using ContextType = Shell.Domain.Model.DevicePluginMergeService.DevicePluginAdapter.ContextType;
 
@@ -83,6 +84,43 @@ namespace Tests.ShellDevices
             // With nothing left to apply, a write is an error.
             this.Send("RequestSettingWriteMessageBag", new RequestSettingWriteMessageBag { Id = id });
             Assert.Equal("Unable to apply changes", this.colleague.WaitFor<ReportEndUserErrorMessageBag>(e => e.Id == id).Error.Title);
+        }
+
+        [Fact]
+        public void An_Evolve_75e_apply_closes_the_progress_dialog_once()
+        {
+            var simulation = new Evolve75eSimulation(1);
+            simulation.Values[0x10] = new byte[] { 1 };
+            var device = simulation.Attach(new SimulatedDevice { DevicePath = @"\\?\hid#vid_0b0e&pid_246d#" + Guid.NewGuid().ToString("N"), VendorId = 0x0B0E, ProductId = 0x246D, ProductName = "Simulated 75e", FirmwareVersion = "1.0.0", SerialNumber = "DJ00000075" });
+            SimulatedDevices.Plug(device);
+            try
+            {
+                var read = this.colleague.WaitForModel(m => m.SerialNumber == "DJ00000075" && m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Name == "Busylight" && s.Enabled));
+                this.Settle("DJ00000075");
+                var busylight = (BoolSetting)Setting(read, "Busylight");
+                busylight.Value = false;
+                this.Send(RequestSettingChangeMessageBag.MessageKey, new RequestSettingChangeMessageBag { Id = read.Id, SettingId = busylight.Id, Value = busylight });
+                this.colleague.WaitForModel(m => m.Id == read.Id && m.HasUnsavedChanges);
+
+                this.Send("RequestSettingWriteMessageBag", new RequestSettingWriteMessageBag { Id = read.Id });
+                // The program opens the dialog; the plug-in's one 100 % closes it, and the quick
+                // apply is padded once by 21 steps and a close.
+                this.WaitUntil(() => this.colleague.Received<ReportApplyProgressMessageBag>().Count(p => p.CloseDialog) == 2);
+                using (var done = new ManualResetEventSlim())
+                {
+                    this.model.WorkQueue.AddWork(done.Set);
+                    Assert.True(done.Wait(Timeout));
+                }
+
+                var progress = this.colleague.Received<ReportApplyProgressMessageBag>();
+                Assert.Equal(2, progress.Count(p => p.CloseDialog));
+                Assert.Equal(new[] { 0 }.Concat(Enumerable.Range(0, 21).Select(i => i * 5)), progress.Where(p => !p.CloseDialog).Select(p => p.Progress));
+                Assert.Equal(new byte[] { 0 }, simulation.Values[0x10]);
+            }
+            finally
+            {
+                SimulatedDevices.Unplug(device.DevicePath);
+            }
         }
 
         [Fact]

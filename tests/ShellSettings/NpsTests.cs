@@ -40,7 +40,7 @@ namespace Tests.ShellSettings
                 ProgramModel.Send("RequestNpsProductInfoMessageBag", new RequestNpsProductInfoMessageBag());
                 var info = recorder.WaitFor<UpdateNpsProductInfoMessageBag>("UpdateNpsProductInfoMessageBag", b => b.NpsDeviceInfo.Any(d => d.Esn == "NPS0000001"));
                 var row = info.NpsDeviceInfo.Single(d => d.Esn == "NPS0000001");
-                Assert.Equal(new[] { "0B0E", "101B", "1.0.0" }, new[] { row.VendorId, row.ProductId, row.DirectVersion });
+                Assert.Equal(new[] { "0B0E", "101B", "1.0.0", "SKU-1" }, new[] { row.VendorId, row.ProductId, row.DirectVersion, row.SkuId });
                 Assert.False(row.IsRated);
                 Assert.Equal(model.Configuration.ProductName, info.NpsDirectInfo.ProductName);
 

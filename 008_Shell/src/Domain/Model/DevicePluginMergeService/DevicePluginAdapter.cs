@@ -496,11 +496,18 @@ namespace Shell.Domain.Model.DevicePluginMergeService
         }
 
         /// <summary>
-        /// No plugin reports a SKU id.
+        /// The text of the plugin's "Part number" setting, the name under which each plugin that
+        /// knows its SKU shows it; null when the plugin has no such setting.
         /// </summary>
         public string SkuId
         {
-            get { return null; }
+            get
+            {
+                var groups = this.Settings.SettingsGroups ?? Enumerable.Empty<SettingsGroup>();
+                var partNumber = groups.SelectMany(g => g.Settings).FirstOrDefault(s => s.Name == "Part number");
+                var text = partNumber == null ? null : partNumber.Value as StaticTextSettingValue;
+                return text == null ? null : text.Text;
+            }
         }
 
         public string UsbDevicePath
