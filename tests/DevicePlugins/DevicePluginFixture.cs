@@ -47,9 +47,15 @@ namespace Tests.DevicePlugins
 
         protected SimulatedDevice Plug(int productId, string serialNumber, Dictionary<int, string> values)
         {
+            return SimulatedDevices.Plug(this.DevicePath(productId), 0x0B0E, productId, "Simulated", "1.2.3", serialNumber, values);
+        }
+
+        /// <summary>A new HID device path, whose device is unplugged after the test.</summary>
+        protected string DevicePath(int productId)
+        {
             string path = @"\\?\hid#vid_0b0e&pid_" + productId.ToString("x4") + "#" + Guid.NewGuid().ToString("N");
             this.devicePaths.Add(path);
-            return SimulatedDevices.Plug(path, 0x0B0E, productId, "Simulated", "1.2.3", serialNumber, values);
+            return path;
         }
 
         protected IDevicePlugin Create(Guid factoryId, DeviceIdentifier id)

@@ -32,7 +32,6 @@ namespace Tests.ShellBluetooth
         private readonly ModelCollection model = ProgramModel.Model;
         private readonly BagRecorder recorder = new BagRecorder();
         private readonly List<SimulatedDevice> headsets = new List<SimulatedDevice>();
-        private readonly List<string> dongles = new List<string>();
 
         public BluetoothJobsTests()
         {
@@ -160,9 +159,7 @@ namespace Tests.ShellBluetooth
 
         private void PlugDongle(int productId, string serialNumber)
         {
-            string path = @"\\?\hid#vid_0b0e&pid_" + productId.ToString("x4") + "#" + Guid.NewGuid().ToString("N");
-            this.dongles.Add(path);
-            SimulatedDevices.Plug(path, 0x0B0E, productId, "Simulated dongle", "1.0.0", serialNumber);
+            SimulatedDevices.Plug(this.DevicePath(productId), 0x0B0E, productId, "Simulated dongle", "1.0.0", serialNumber);
         }
 
         /// <summary>
@@ -233,7 +230,6 @@ namespace Tests.ShellBluetooth
                 SimulatedDevices.Unplug(headset.DevicePath);
             }
 
-            this.dongles.ForEach(SimulatedDevices.Unplug);
             base.Dispose();
         }
 

@@ -91,36 +91,24 @@ namespace Tests.ShellDevices
         {
             var simulation = new Evolve75eSimulation(1);
             simulation.Values[0x10] = new byte[] { 1 };
-            var device = simulation.Attach(new SimulatedDevice { DevicePath = @"\\?\hid#vid_0b0e&pid_246d#" + Guid.NewGuid().ToString("N"), VendorId = 0x0B0E, ProductId = 0x246D, ProductName = "Simulated 75e", FirmwareVersion = "1.0.0", SerialNumber = "DJ00000075" });
-            SimulatedDevices.Plug(device);
-            try
-            {
-                var read = this.colleague.WaitForModel(m => m.SerialNumber == "DJ00000075" && m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Name == "Busylight" && s.Enabled));
-                this.Settle("DJ00000075");
-                var busylight = (BoolSetting)Setting(read, "Busylight");
-                busylight.Value = false;
-                this.Send(RequestSettingChangeMessageBag.MessageKey, new RequestSettingChangeMessageBag { Id = read.Id, SettingId = busylight.Id, Value = busylight });
-                this.colleague.WaitForModel(m => m.Id == read.Id && m.HasUnsavedChanges);
+            SimulatedDevices.Plug(simulation.Attach(new SimulatedDevice { DevicePath = this.DevicePath(0x246D), VendorId = 0x0B0E, ProductId = 0x246D, ProductName = "Simulated 75e", FirmwareVersion = "1.0.0", SerialNumber = "DJ00000075" }));
+            var read = this.colleague.WaitForModel(m => m.SerialNumber == "DJ00000075" && m.SettingsGroup.SelectMany(g => g.Settings).Any(s => s.Name == "Busylight" && s.Enabled));
+            this.Settle("DJ00000075");
+            var busylight = (BoolSetting)Setting(read, "Busylight");
+            busylight.Value = false;
+            this.Send(RequestSettingChangeMessageBag.MessageKey, new RequestSettingChangeMessageBag { Id = read.Id, SettingId = busylight.Id, Value = busylight });
+            this.colleague.WaitForModel(m => m.Id == read.Id && m.HasUnsavedChanges);
 
-                this.Send("RequestSettingWriteMessageBag", new RequestSettingWriteMessageBag { Id = read.Id });
-                // The program opens the dialog; the plug-in's one 100 % closes it, and the quick
-                // apply is padded once by 21 steps and a close.
-                this.WaitUntil(() => this.colleague.Received<ReportApplyProgressMessageBag>().Count(p => p.CloseDialog) == 2);
-                using (var done = new ManualResetEventSlim())
-                {
-                    this.model.WorkQueue.AddWork(done.Set);
-                    Assert.True(done.Wait(Timeout));
-                }
+            this.Send("RequestSettingWriteMessageBag", new RequestSettingWriteMessageBag { Id = read.Id });
+            // The program opens the dialog; the plug-in's one 100 % closes it, and the quick
+            // apply is padded once by 21 steps and a close.
+            this.WaitUntil(() => this.colleague.Received<ReportApplyProgressMessageBag>().Count(p => p.CloseDialog) == 2);
+            this.DrainWorkQueue();
 
-                var progress = this.colleague.Received<ReportApplyProgressMessageBag>();
-                Assert.Equal(2, progress.Count(p => p.CloseDialog));
-                Assert.Equal(new[] { 0 }.Concat(Enumerable.Range(0, 21).Select(i => i * 5)), progress.Where(p => !p.CloseDialog).Select(p => p.Progress));
-                Assert.Equal(new byte[] { 0 }, simulation.Values[0x10]);
-            }
-            finally
-            {
-                SimulatedDevices.Unplug(device.DevicePath);
-            }
+            var progress = this.colleague.Received<ReportApplyProgressMessageBag>();
+            Assert.Equal(2, progress.Count(p => p.CloseDialog));
+            Assert.Equal(new[] { 0 }.Concat(Enumerable.Range(0, 21).Select(i => i * 5)), progress.Where(p => !p.CloseDialog).Select(p => p.Progress));
+            Assert.Equal(new byte[] { 0 }, simulation.Values[0x10]);
         }
 
         [Fact]
@@ -253,14 +241,20 @@ namespace Tests.ShellDevices
             this.WaitUntil(() => this.model.DevicePluginMergeService.DevicePlugins.ToList().Any(d => d.SerialNumber == serialNumber && d.HasContext(ContextType.OfflineContext)));
             for (int i = 0; i < 2; i++)
             {
-                using (var done = new ManualResetEventSlim())
-                {
-                    this.model.WorkQueue.AddWork(done.Set);
-                    Assert.True(done.Wait(Timeout));
-                }
+                this.DrainWorkQueue();
             }
 
             this.colleague.Clear();
+        }
+
+        /// <summary>Waits until the work queued so far is done.</summary>
+        private void DrainWorkQueue()
+        {
+            using (var done = new ManualResetEventSlim())
+            {
+                this.model.WorkQueue.AddWork(done.Set);
+                Assert.True(done.Wait(Timeout));
+            }
         }
 
         private void Send<T>(string key, T bag)
