@@ -92,10 +92,15 @@ namespace FirmwareUpdateApi
             get
             {
                 // A FirmwareUpToDate status is reported as Success whenever skipping is turned
-                // off, and the stored status is changed to match.
+                // off, and a Success as FirmwareUpToDate once it is turned on for an up-to-date
+                // device; the stored status is changed to match.
                 if (preconditionStatus == PreconditionStatusCode.FirmwareUpToDate && !SkipSubtargetUpdateIfUpToDate)
                 {
                     preconditionStatus = PreconditionStatusCode.Success;
+                }
+                else if (preconditionStatus == PreconditionStatusCode.Success && IsFirmwareUpToDate)
+                {
+                    preconditionStatus = PreconditionStatusCode.FirmwareUpToDate;
                 }
 
                 return preconditionStatus;
@@ -281,20 +286,22 @@ namespace FirmwareUpdateApi
         /// </summary>
         public bool StartUpdate()
         {
-            // Version matches but language differs: only the distinct partitions of Primary files
-            // are counted, so the partition loop stops after the language content.
+            // Version matches but language differs: only the distinct partitions of the chosen
+            // language's Primary files are counted, so the partition loop stops after the
+            // language content.
             if (IsFirmwareUpToDateButDesiredLanguageIsWrong && buildVector != null && buildVector.FirmwareFiles.Any(x => x.ContentId == FirmwareBuildVector.ContentID.Primary && x.LanguageId == LanguageCode))
             {
                 numberOfPartitionsToUpdate = buildVector.FirmwareFiles
-                    .Where(file => file.Partition.HasValue && file.ContentId == FirmwareBuildVector.ContentID.Primary)
+                    .Where(file => file.Partition.HasValue && file.ContentId == FirmwareBuildVector.ContentID.Primary
+                        && file.TargetId == FirmwareBuildVector.TargetID.Internal && file.LanguageId.GetValueOrDefault(0) == LanguageCode)
                     .Select(file => file.Partition.Value)
                     .Distinct()
                     .Count();
             }
             
 
-            // One update per instance; a second call after a run has started is refused and cleans
-            // up.
+            // One update per instance; a second call after a run has started is refused, and an
+            // update that is still running is left to go on.
             if (currentState != UpdateState.IDLE)
             {
                 preconditionStatus = PreconditionStatusCode.NotAllowedNow;
@@ -303,7 +310,6 @@ namespace FirmwareUpdateApi
                     ProgressChanged(0, FirmwareUpdateProgressStatus.NotAllowed, true, "New instance required to start firmware update again");
                 }
 
-                Cleanup();
                 return false;
             }
 
@@ -322,8 +328,9 @@ namespace FirmwareUpdateApi
                 return false;
             }
             
-            // Check that the battery level is above the minimum threshold.
-            if (!otaDevice.IsSelfPowered)
+            // Check that the battery level is above the minimum threshold. After a failed
+            // initialization the dongle is gone, and the precondition status below tells why.
+            if (!otaDevice.IsSelfPowered && dongleDevice != null)
             {
                 try
                 {
@@ -347,7 +354,7 @@ namespace FirmwareUpdateApi
                 }
             }
 
-            if (preconditionStatus != PreconditionStatusCode.Success)
+            if (PreconditionStatus != PreconditionStatusCode.Success)
             {
                 if (ProgressChanged != null)
                 {
@@ -372,6 +379,8 @@ namespace FirmwareUpdateApi
                 {
                     list = buildVector.FirmwareFiles.Where(file => (file.ContentId == FirmwareBuildVector.ContentID.Configuration || file.ContentId == FirmwareBuildVector.ContentID.Primary) 
                             && file.TargetId == FirmwareBuildVector.TargetID.Internal && (!buildVector.HasLanguageSpecificFirmwareFiles || file.LanguageId.GetValueOrDefault(0) == LanguageCode));
+                    // Only the partitions of the files sent count toward completion.
+                    numberOfPartitionsToUpdate = list.Where(file => file.Partition.HasValue).Select(file => file.Partition.Value).Distinct().Count();
                 }
 
                 foreach(var fileInfo in list)
@@ -477,7 +486,8 @@ namespace FirmwareUpdateApi
                 }
 
                 // Counts distinct partition ids. Zero means files are picked without tracking
-                // partitions.
+                // partitions. StartUpdate counts again over the files it sends, once the language
+                // code is known.
                 numberOfPartitionsToUpdate = buildVector.FirmwareFiles
                     .Where(file => file.Partition.HasValue)
                     .Select(file => file.Partition.Value)
@@ -973,6 +983,11 @@ namespace FirmwareUpdateApi
                 }
             }
 
+            // Start watchdog timer. The flash erase event handler acts only while this state is
+            // set, so the state must be assigned before the START command is sent.
+            timerFlashErasedEventTimeout.Change(FLASH_ERASED_EVENT_TIMEOUT_MS, Timeout.Infinite);
+            currentState = UpdateState.WAITING_FOR_FLASH_ERASE_COMPLETED;
+
             try
             {
                 // Now send the "start OTA" command.
@@ -998,12 +1013,6 @@ namespace FirmwareUpdateApi
                 // share of chunks already sent.
                 ProgressChanged(PRELOAD_COUNT * chunksDone / chunksTotal, FirmwareUpdateProgressStatus.StartingDFU, false, "Erasing flash");
             }
-
-            // Start watchdog timer.
-            timerFlashErasedEventTimeout.Change(FLASH_ERASED_EVENT_TIMEOUT_MS, Timeout.Infinite);
-            // The flash erase event handler acts only while this state is set, so the state must
-            // be assigned after the START command has been sent.
-            currentState = UpdateState.WAITING_FOR_FLASH_ERASE_COMPLETED;
 
             return true;
         }

@@ -313,13 +313,13 @@ namespace FirmwareUpdateApi
             headsetMustBeRemovedBeforeRecovery = false;
 
             // An instance is single-use: once StartUpdate has left IDLE, the timers and DFU APIs
-            // have been created or disposed, so a new instance is needed.
+            // have been created or disposed, so a new instance is needed. An update that is still
+            // running is left to go on.
             if (mainState != MainState.IDLE)
             {
                 preconditionStatus = PreconditionStatusCode.UpdateInstanceReusedWithoutNew;
                 if (ProgressChanged != null) ProgressChanged(0, FirmwareUpdateProgressStatus.Starting, true,
                                                             "New instance required to start firmware update again");
-                Cleanup();
                 return false;
             }
 
@@ -346,8 +346,9 @@ namespace FirmwareUpdateApi
             }
 
             // The requested region must exist in the file even when the language pack is not being
-            // updated. A file without a RegionId counts as region 0.
-            if (!buildVector.FirmwareFiles.Any(
+            // updated. A file without a RegionId counts as region 0. Without a loaded file the
+            // precondition status already tells why the update cannot start.
+            if (buildVector != null && !buildVector.FirmwareFiles.Any(
                 file =>
                 file.ContentId == FirmwareBuildVector.ContentID.LanguagePack &&
                 (file.RegionId.GetValueOrDefault(0) == LanguagePackRegion)))
@@ -1052,8 +1053,11 @@ namespace FirmwareUpdateApi
                             if (ProgressChanged != null) ProgressChanged(0, FirmwareUpdateProgressStatus.DeviceDetectionRunning, false,
                                                                          "Headset detected in firmware update mode");
                             // Asks the next pending target to enter DFU mode now that the
-                            // headset's device is known.
-                            SwitchNextTargetToDfuMode();
+                            // headset's device is known. A refusal has already cleaned up.
+                            if (!SwitchNextTargetToDfuMode())
+                            {
+                                return;
+                            }
                             break;
                         }
                     }
@@ -1091,8 +1095,11 @@ namespace FirmwareUpdateApi
                         if (ProgressChanged != null) ProgressChanged(0, FirmwareUpdateProgressStatus.DeviceDetectionRunning, false,
                                                                     "Graphics processor detected in firmware update mode");
                         // The STM device is found, so the base Bluecore target is asked to enter
-                        // DFU mode next, if it is pending.
-                        SwitchNextTargetToDfuMode();
+                        // DFU mode next, if it is pending. A refusal has already cleaned up.
+                        if (!SwitchNextTargetToDfuMode())
+                        {
+                            return;
+                        }
                     }
                 }
                 else if (updateBaseBluecore && baseBluecoreInDfuMode && baseBluecoreDfuDeviceName == null)

@@ -136,10 +136,14 @@ namespace FirmwareUpdateApi
             {
                 // The up-to-date status only blocks an update when skipping is requested, so
                 // changing SkipSubtargetUpdateIfUpToDate after construction is reflected on the
-                // next read.
+                // next read, in either direction.
                 if (preconditionStatus == PreconditionStatusCode.FirmwareAlreadyUpToDate && !SkipSubtargetUpdateIfUpToDate)
                 {
                     preconditionStatus = PreconditionStatusCode.Ok;
+                }
+                else if (preconditionStatus == PreconditionStatusCode.Ok && IsFirmwareUpToDate)
+                {
+                    preconditionStatus = PreconditionStatusCode.FirmwareAlreadyUpToDate;
                 }
 
                 return preconditionStatus;
@@ -262,14 +266,15 @@ namespace FirmwareUpdateApi
         /// <returns>Update started (true), otherwise false</returns>
         public bool StartUpdate()
         {
-            // In the language-only case, only language-content partitions count toward completion.
-            // This must run before the IDLE check, because StartUpdateOfNextPartition loops until
-            // completedPartitions reaches this number.
-            if (IsFirmwareUpToDateButDesiredLanguageIsWrong && (buildVector.FirmwareFiles.Any(file => (file.ContentId == FirmwareBuildVector.ContentID.Language) && (file.LanguageId == LanguageCode))))
+            // In the language-only case, only the partitions of the chosen language's files count
+            // toward completion. This must run before the IDLE check, because
+            // StartUpdateOfNextPartition loops until completedPartitions reaches this number.
+            if (IsFirmwareUpToDateButDesiredLanguageIsWrong && buildVector != null && (buildVector.FirmwareFiles.Any(file => (file.ContentId == FirmwareBuildVector.ContentID.Language) && (file.LanguageId == LanguageCode))))
             {
                 // This overrides the count set in Initialize, which included every partitioned
                 // file in the package.
-                numberOfPartitionsToUpdate = buildVector.FirmwareFiles.Where(file => file.Partition.HasValue && (file.ContentId == FirmwareBuildVector.ContentID.Language)).
+                numberOfPartitionsToUpdate = buildVector.FirmwareFiles.Where(file => file.Partition.HasValue && (file.ContentId == FirmwareBuildVector.ContentID.Language) &&
+                                                                                     (file.TargetId == FirmwareBuildVector.TargetID.Headset) && (file.LanguageId.GetValueOrDefault(0) == LanguageCode)).
                                                                          Select(file => file.Partition.Value).
                                                                          Distinct().
                                                                          Count();
@@ -279,11 +284,11 @@ namespace FirmwareUpdateApi
             {
                 preconditionStatus = PreconditionStatusCode.NewInstanceRequiredToStart;
 
+                // An update that is still running is left to go on.
                 if (ProgressChanged != null)
                 {
                     ProgressChanged(0, FirmwareUpdateProgressStatus.Failed, true, "New instance required to start firmware update again");
                 }
-                Cleanup();
                 return false;
             }
 
@@ -304,7 +309,7 @@ namespace FirmwareUpdateApi
                 }
             }
 
-            if (preconditionStatus != PreconditionStatusCode.Ok)
+            if (PreconditionStatus != PreconditionStatusCode.Ok)
             {
                 if (ProgressChanged != null)
                 {
@@ -333,6 +338,8 @@ namespace FirmwareUpdateApi
                     firmwareFilesToUpdate = buildVector.FirmwareFiles.Where(file => (((file.ContentId == FirmwareBuildVector.ContentID.Firmware) || (file.ContentId == FirmwareBuildVector.ContentID.Language))
                                                                                     && (file.TargetId == FirmwareBuildVector.TargetID.Headset)
                                                                                     && (buildVector.HasLanguageSpecificFirmwareFiles == false || file.LanguageId.GetValueOrDefault(0) == LanguageCode)));
+                    // Only the partitions of the files sent count toward completion.
+                    numberOfPartitionsToUpdate = firmwareFilesToUpdate.Where(file => file.Partition.HasValue).Select(file => file.Partition.Value).Distinct().Count();
                 }
 
                 foreach (FirmwareBuildVector.FirmwareFileInfo fileInfo in firmwareFilesToUpdate)
@@ -433,7 +440,8 @@ namespace FirmwareUpdateApi
 
                 // Counts distinct partitions across all files in the package, whatever their
                 // language or target. Files without a partition do not count, so a single
-                // unpartitioned file gives zero.
+                // unpartitioned file gives zero. StartUpdate counts again over the files it sends,
+                // once the language code is known.
                 numberOfPartitionsToUpdate = buildVector.FirmwareFiles.Where(file => file.Partition.HasValue).
                                                                         Select(file => file.Partition.Value).
                                                                         Distinct().
@@ -916,6 +924,11 @@ namespace FirmwareUpdateApi
                 }
             }
 
+            // The timer and state are set before START is sent, so an erase-done event that
+            // arrives at once is not lost.
+            timerFlashErasedEventTimeout.Change(FLASH_ERASED_EVENT_TIMEOUT_MS, Timeout.Infinite);
+            currentState = UpdateState.WAITING_FOR_FLASH_ERASE_COMPLETED;
+
             try
             {
                 device.SendGnpWritePacket(otaTargetGnpAddress, GNP_FWU_CMD, new byte[] { GNP_FWU_BC_OTA_START });
@@ -936,11 +949,6 @@ namespace FirmwareUpdateApi
             {
                 ProgressChanged(PRELOAD_COUNT * chunksDone / chunksTotal, FirmwareUpdateProgressStatus.TransferVerificationOngoing, false, "Erasing flash");
             }
-
-            // The state is set after START is sent. An erase-done event arriving in between is
-            // ignored, and the 60 s timer then ends the update with an error.
-            timerFlashErasedEventTimeout.Change(FLASH_ERASED_EVENT_TIMEOUT_MS, Timeout.Infinite);
-            currentState = UpdateState.WAITING_FOR_FLASH_ERASE_COMPLETED;
 
             return true;
         }

@@ -74,10 +74,11 @@ namespace GnProtocolUtilities
                         {
                             // Estimates delete progress from elapsed seconds against file size,
                             // capped at 50 so the delete phase fills the first half of the bar.
-                            // For example, a 3,584,000 byte file reaches 25 percent after five
+                            // For example, a 3,584,000 byte file reaches 25 percent after fifty
                             // seconds, and any file of 35,840 bytes or less shows 50 after the
-                            // first second.
-                            Int32 percent = Math.Min(50, (1792000 * counter / Math.Max(1, file.Size)));
+                            // first second. The product is taken in 64 bits, so a long wait does
+                            // not overflow.
+                            Int32 percent = (Int32)Math.Min(50, (1792000L * counter / Math.Max(1, file.Size)));
                             progressHandler(percent, 0, 0);
                         }
 

@@ -47,9 +47,11 @@ namespace Tests.FirmwareUpdate
             var device = Plug("ota-dongle", 0x0A20, "1.0.0");
             device.FirmwareVersions[4] = new Version(1, 0, 0);
             byte[] part0 = Bytes(6000, 1), part1 = Bytes(200, 2);
+            // The package's third partition holds another language, which is not sent.
             string zip = Zip("ota.zip", "2.0.0", new[] { 0x0A20 },
                 File("p0.bin", part0, "Primary", "Internal", "2.0.0", "Partition=\"0\""),
-                File("p1.bin", part1, "Configuration", "Internal", "2.0.0", "Partition=\"1\""));
+                File("p1.bin", part1, "Configuration", "Internal", "2.0.0", "Partition=\"1\""),
+                File("p2.bin", Bytes(100, 3), "Primary", "Internal", "2.0.0", "Partition=\"2\" LanguageId=\"1031\""));
 
             using (var updater = FirmwareUpdaterFactory.CreateCsrOtaFirmwareUpdater(device, zip, device))
             {
@@ -86,6 +88,14 @@ namespace Tests.FirmwareUpdate
                 updater.ProgressChanged += Record;
                 Assert.False(updater.StartUpdate());
                 Assert.Equal("Firmware is already up-to-date", this.progress.Single().Item4);
+            }
+
+            // Skipping asked for after construction counts with nothing else changed.
+            using (var updater = FirmwareUpdaterFactory.CreateCsrOtaFirmwareUpdater(device, zip, device))
+            {
+                updater.SkipSubtargetUpdateIfUpToDate = true;
+                Assert.False(updater.StartUpdate());
+                Assert.Equal(PreconditionStatusCode.FirmwareUpToDate, updater.PreconditionStatus);
             }
 
             // A headset on battery below 25 % is refused before anything is sent to it.
@@ -140,11 +150,20 @@ namespace Tests.FirmwareUpdate
         {
             var device = Plug("usb-ota", 0x0A30, "1.0.0");
             device.FirmwareVersions[1] = new Version(3, 1, 0);
+            device.LanguageCodes[1] = 1033;
             string dfu = Write("fw.dfu", DfuFile(Bytes(100, 5), Vid, 0x0A30, "1 3.1.0"));
             string otherDfu = Write("other.dfu", DfuFile(Bytes(100, 5), Vid, 0x0A31, "1 3.1.0"));
 
             Assert.Equal(PreconditionStatusCode.FirmwareFileNotFound, Precondition(FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, Path.Combine(this.folder, "none.dfu"), 0x0A30, 1)));
             Assert.Equal(PreconditionStatusCode.TargetProductIdNotSupportedByFirmwareFile, Precondition(FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, otherDfu, 0x0A30, 1)));
+
+            // Skipping asked for after construction counts with nothing else changed.
+            using (var updater = FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, dfu, 0x0A30, 1))
+            {
+                updater.SkipSubtargetUpdateIfUpToDate = true;
+                Assert.False(updater.StartUpdate());
+                Assert.Equal(PreconditionStatusCode.FirmwareAlreadyUpToDate, updater.PreconditionStatus);
+            }
 
             using (var updater = FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, dfu, 0x0A30, 1))
             {
@@ -154,9 +173,45 @@ namespace Tests.FirmwareUpdate
                 updater.SkipSubtargetUpdateIfUpToDate = false;
                 Assert.Equal(PreconditionStatusCode.Ok, updater.PreconditionStatus);
 
+                // A language other than the device's is flashed from a plain DFU file too.
+                updater.LanguageCode = 1031;
                 Assert.True(updater.StartUpdate());
                 Assert.False(updater.StartUpdate());
                 Assert.Equal(PreconditionStatusCode.NewInstanceRequiredToStart, updater.PreconditionStatus);
+            }
+        }
+
+        [Fact]
+        public void CsrUsbOtaSendsOnlyThePartitionsOfTheChosenLanguage()
+        {
+            var device = Plug("usb-ota", 0x0A30, "1.0.0");
+            device.FirmwareVersions[1] = new Version(1, 0, 0);
+            device.LanguageCodes[1] = 1033;
+            byte[] firmware = Bytes(300, 11), english = Bytes(200, 12), german = Bytes(100, 13);
+            string zip = Zip("lang.zip", "2.0.0", new[] { 0x0A30 },
+                File("fw.bin", firmware, "Firmware", "Headset", "2.0.0", "Partition=\"0\" LanguageId=\"1033\""),
+                File("en.bin", english, "Language", "Headset", "2.0.0", "Partition=\"1\" LanguageId=\"1033\""),
+                File("de.bin", german, "Language", "Headset", "2.0.0", "Partition=\"2\" LanguageId=\"1031\""));
+
+            // The firmware in the device's language.
+            using (var updater = FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, zip, 0x0A30, 1))
+            {
+                updater.LanguageCode = 1033;
+                Run(updater);
+                Assert.Equal("Update completed", this.progress.Last().Item4);
+                Assert.Equal(new[] { 0, 1 }, device.WrittenPartitions.Keys.OrderBy(key => key));
+            }
+
+            // Then, at the same version, only another language.
+            this.progress.Clear();
+            this.finished.Reset();
+            device.WrittenPartitions.Clear();
+            using (var updater = FirmwareUpdaterFactory.CreateCsrUsbOtaFirmwareUpdater(device, zip, 0x0A30, 1))
+            {
+                updater.LanguageCode = 1031;
+                Run(updater);
+                Assert.Equal("Update completed", this.progress.Last().Item4);
+                Assert.Equal(german, device.WrittenPartitions.Single().Value);
             }
         }
 
@@ -170,7 +225,12 @@ namespace Tests.FirmwareUpdate
             using (var updater = FirmwareUpdaterFactory.CreateCsrStmFirmwareUpdater(device, zip))
             {
                 Assert.Equal(PreconditionStatusCode.PreconditionOk, updater.PreconditionStatus);
-                Run(updater);
+                Assert.True(updater.StartUpdate());
+                // A second start while the update runs is refused and leaves the update going.
+                Assert.False(updater.StartUpdate());
+                updater.ProgressChanged += Record;
+                Assert.True(this.finished.Wait(TimeSpan.FromSeconds(60)), "No final progress message");
+                Assert.Single(this.progress, entry => entry.Item3);
 
                 Assert.Equal(Tuple.Create(100, FirmwareUpdateProgressStatus.Success, true, "Update completed"), this.progress.Last());
                 Assert.Equal(new[] { "Updating headset", "Updating graphics", "Updating language pack", "Updating base processor", "Updating base Bluetooth processor" },
@@ -196,7 +256,11 @@ namespace Tests.FirmwareUpdate
             var device = PlugBase("2.0.0");
             string zip = StmZip(Bytes(10, 1), Bytes(10, 2), Bytes(10, 3), Bytes(10, 4), Bytes(10, 5));
 
-            Assert.Equal(PreconditionStatusCode.FirmwareFileDoesNotExist, Precondition(FirmwareUpdaterFactory.CreateCsrStmFirmwareUpdater(device, Path.Combine(this.folder, "none.zip"))));
+            using (var updater = FirmwareUpdaterFactory.CreateCsrStmFirmwareUpdater(device, Path.Combine(this.folder, "none.zip")))
+            {
+                Assert.Equal(PreconditionStatusCode.FirmwareFileDoesNotExist, updater.PreconditionStatus);
+                Assert.False(updater.StartUpdate());
+            }
 
             using (var updater = FirmwareUpdaterFactory.CreateCsrStmFirmwareUpdater(device, zip))
             {
