@@ -378,7 +378,11 @@ namespace BIZ2400_II
 
             device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);
             if (device == null)
+            {
+                // No object is left for Dispose to be called on, so the factory is released here.
+                jabraHidDeviceFactory.Dispose();
                 throw new Exception("CreateInstance could not create an instance");
+            }
 
             ProductName = BIZ2400_II_PRODUCT_NAME;
 

@@ -133,6 +133,8 @@ namespace HANDSET450
 				device = (DeviceApi.IDevice)jabraHidDeviceFactory.CreateInstance(id.DevicePath);
 				if (device == null)
 				{
+					// No object is left for Dispose to be called on, so the factory is released here.
+					jabraHidDeviceFactory.Dispose();
 					throw new Exception("HANDSET450: CreateInstance could not create an instance");
 				}
 
@@ -403,7 +405,8 @@ namespace HANDSET450
 		{
 			get
 			{
-				if (IsUsbConnected)
+				// An instance in update mode has no device to read.
+				if (IsUsbConnected && device != null)
 				{
 					return GetPanicLogData();
 				}
@@ -657,7 +660,7 @@ namespace HANDSET450
 			PropertyChangedEventHandler eventHandler = PropertyChanged;
 			if (eventHandler != null)
 			{
-				PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+				eventHandler(this, new PropertyChangedEventArgs(propertyName));
 			}
 		}
 

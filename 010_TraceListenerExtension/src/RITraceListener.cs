@@ -79,12 +79,15 @@ namespace TraceListenerExtension
                     {
                         try
                         {
-                            // A value that is not a number, such as "Size,abc", is caught below
-                            // and not tracked.
+                            // A value that is not a number, such as "Size,abc", or one out of
+                            // Int32's range is caught below and not tracked.
                             Int32 value = Convert.ToInt32(nameValuePair[1]);
                             analyticsMonitor.TrackFeatureValue(nameValuePair[0], value);
                         }
                         catch (FormatException)
+                        {
+                        }
+                        catch (OverflowException)
                         {
                         }
                     }
@@ -146,9 +149,14 @@ namespace TraceListenerExtension
                             var exception = logEntry.ExtendedProperties["Exception"] as Exception;
                             var description = logEntry.ExtendedProperties["Description"] as string;
 
-                            if (this.analyticsMonitor != null && exception != null && description != null)
+                            // Under the lock of WriteLine, so a [Stop] cannot null the monitor
+                            // between the check and the call.
+                            lock (lockObject)
                             {
-                                this.analyticsMonitor.TrackException(exception, description);
+                                if (this.analyticsMonitor != null && exception != null && description != null)
+                                {
+                                    this.analyticsMonitor.TrackException(exception, description);
+                                }
                             }
                         }
                         // Exception entries are never formatted or passed to the base listener.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using FenlarioHidDevice;
 using FenlarioTelephonyApi;
 using Microsoft.Win32;
@@ -149,6 +150,51 @@ namespace Tests.Softphone
                 headset.PressButton(ButtonId.Drop, null);
                 SkypeSession.Wait(() => session.Client.CallStatus(43) == null && !headset.Ringer && !headset.IsLocked, "rejected");
             }
+        }
+
+        [Fact]
+        public void SpeedDialKeysAreDialledUpToThePlusAndRedialHoldsTheAnsweredCallFirst()
+        {
+            using (var session = new SkypeSession())
+            {
+                var headset = session.Headset;
+                headset.CallOnHoldSupported = false;
+                session.Part.SoftphoneInFocus = session.Part.Id;
+                Func<string, int> count = command => session.Client.Commands.Count(sent => sent.EndsWith(command));
+
+                // Keys typed on hook are dialled when the headset goes off hook, up to the first '+'.
+                foreach (var key in new[] { ButtonId.PhoneKey4, ButtonId.PhoneKeyPlus, ButtonId.PhoneKey5, ButtonId.PhoneKey6 })
+                    headset.PressButton(key, false);
+                headset.PressButton(ButtonId.OffHook, true);
+                SkypeSession.Wait(() => count("CALL 4+") == 1 && count("PARTNER_HANDLE") == 1, "speed dial");
+                headset.PressButton(ButtonId.OffHook, false);
+                SkypeSession.Wait(() => !headset.IsLocked, "dialled call ended");
+
+                // Redial during a call holds it first, also on a headset without call hold.
+                session.Client.IncomingCall(42, "alice", "Alice");
+                SkypeSession.Wait(() => headset.Ringer, "ringing");
+                headset.PressButton(ButtonId.OffHook, true);
+                SkypeSession.Wait(() => session.Client.CallStatus(42) == "INPROGRESS" && headset.OffHook && !headset.Ringer, "answered");
+                headset.PressButton(ButtonId.Redial, null);
+                SkypeSession.Wait(() => session.Client.CallStatus(42) == "LOCALHOLD" && count("CALL 4+") == 2 && count("PARTNER_HANDLE") == 2, "redialled");
+
+                headset.PressButton(ButtonId.OffHook, false);
+                headset.PressButton(ButtonId.Drop, null);
+                SkypeSession.Wait(() => session.Client.CallStatus(42) == null && !headset.IsLocked, "calls ended");
+            }
+        }
+
+        [Fact]
+        public void ClosingTheHiddenWindowLeavesTheDriverRunningUntilStop()
+        {
+            var session = new SkypeSession();
+            var form = (Form)Control.FromHandle(session.Client.AttachedWindow);
+            form.Invoke(new Action(form.Close));
+
+            int polls = session.Client.Commands.Count(command => command == "GET AUDIO_IN");
+            SkypeSession.Wait(() => session.Client.Commands.Count(command => command == "GET AUDIO_IN") > polls, "audio device polls");
+            session.Dispose();
+            Assert.False(session.Part.IsStarted);
         }
 
         [Fact]

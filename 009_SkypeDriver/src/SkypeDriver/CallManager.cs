@@ -641,8 +641,9 @@ namespace SkypeDriver
 
         public void FromSkypeCallOnLocalHold(int callId)
         {
-            // Return late calls
-            if(headset == null || !headset.IsCallOnHoldSupported)
+            // Return late calls. A headset without call hold still has its held call tracked, so
+            // that a pending redial is placed.
+            if(headset == null)
             {
                 return;
             }
@@ -977,15 +978,13 @@ namespace SkypeDriver
                 bool plusFound = false;
                 for (int i = 0; i < currentPhoneKeys.Length; i++)
                 {
-                    // Characters after each '+' are skipped, including the next '+'. For example,
-                    // "12+3+45" becomes "12+" followed by "+", then "45" is not dropped; in fact
-                    // "12+3+45" yields "12+45" because the '3' is skipped and the second '+' is
-                    // kept only after a skipped character.
+                    // Every character after the first '+' is skipped. For example, "12+3+45"
+                    // yields "12+".
                     if (plusFound == false)
                     {
                         newPhoneKeys += currentPhoneKeys[i].ToString();
                     }
-                    plusFound = currentPhoneKeys[i] == '+';
+                    plusFound |= currentPhoneKeys[i] == '+';
                 }
                 return newPhoneKeys;
             }

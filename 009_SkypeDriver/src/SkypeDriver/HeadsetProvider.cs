@@ -42,6 +42,8 @@ namespace SkypeDriver
         {
             ResetAudioDevice();
             ResetCallControlDevice();
+            // The dropped devices are released here, as DeviceRemoved can no longer find them.
+            availableDevices.ForEach(device => device.Dispose());
             availableDevices.Clear();
         }
 
@@ -147,15 +149,14 @@ namespace SkypeDriver
                 if (currentCallControlDevice != null)
                 {
                     // Unsubscribe before clearing the indicators, so the resets are not fed back
-                    // as button or state events. Errors are ignored because the old device may
-                    // already be unplugged.
+                    // as button or state events, and whether or not the old device can be locked.
+                    // Errors are ignored because the old device may already be unplugged.
                     try
                     {
+                        currentCallControlDevice.ButtonInput -= OnButtonInput;
+                        currentCallControlDevice.StateChanged -= OnStateChanged;
                         if (currentCallControlDevice.Lock())
                         {
-                            currentCallControlDevice.ButtonInput -= OnButtonInput;
-                            currentCallControlDevice.StateChanged -= OnStateChanged;
-
                             currentCallControlDevice.SetMicrophoneMuted(false);
                             currentCallControlDevice.SetCallOnHold(false);
                             currentCallControlDevice.SetHookState(false);
@@ -185,7 +186,7 @@ namespace SkypeDriver
         #endregion
 
         /// <summary>
-        /// Clears both selections and the device list. Devices are disposed only in DeviceRemoved.
+        /// Clears both selections and the device list, releasing its devices.
         /// </summary>
         public void Start()
         {
@@ -391,16 +392,22 @@ namespace SkypeDriver
                     // only, so they still hold after disposal.
                     telephonyDevice.Dispose();
 
+                    // The softphone's device names stay, so that another headset of the same name
+                    // is selected below.
                     if (telephonyDevice == currentCallControlDevice)
                     {
                         Logger.Write("SKYPE Current headset detached: " + telephonyDevice.Name);
+                        string callControlDeviceName = softphoneCallControlDeviceName;
                         ResetCallControlDevice();
+                        softphoneCallControlDeviceName = callControlDeviceName;
                     }
 
                     if (telephonyDevice == currentAudioDevice)
                     {
                         Logger.Write("SKYPE Current headset detached: " + telephonyDevice.Name);
+                        string audioDeviceName = softphoneAudioDeviceName;
                         ResetAudioDevice();
+                        softphoneAudioDeviceName = audioDeviceName;
                     }
 
                     // Try to find another matching headset on another thread.

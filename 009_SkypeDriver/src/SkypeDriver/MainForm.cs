@@ -184,12 +184,13 @@ namespace SkypeDriver
 		{
 			// do NOT really close form - only hide it.
 			// Stop will be called on close to really close application!
+			// The timer is kept while the form only hides, as the driver goes on using it.
 			if (e.CloseReason == CloseReason.UserClosing)
 			{
 				Hide();
 				e.Cancel = true;
 			}
-			if (syncAudioDeviceTimer != null)
+			else if (syncAudioDeviceTimer != null)
 			{
 				syncAudioDeviceTimer.Dispose();
 				syncAudioDeviceTimer = null;

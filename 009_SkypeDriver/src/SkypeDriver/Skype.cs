@@ -335,10 +335,11 @@ namespace SkypeDriver
             // their case.
             string msg = message.ToUpper();
 
-            // Connection to Skype was terminated?
+            // Connection to Skype was terminated? The detach is handled on the UI thread, like
+            // every other change of the client's window handle.
             if (msg.Contains("CONNSTATUS LOGGEDOUT"))
             {
-                OnSkypeControlAPIAttach(0, SKYPECONTROLAPI_ATTACH_NOT_AVAILABLE);
+                mainForm.BeginInvoke(new Action(() => OnSkypeControlAPIAttach(0, SKYPECONTROLAPI_ATTACH_NOT_AVAILABLE)));
                 return;
             }
 

@@ -233,9 +233,10 @@ namespace SkypeIntegration
 									}
 				            	},TaskContinuationOptions.OnlyOnFaulted);
 							
-			// If the form is not ready after 10 seconds, Start goes on anyway and still sets
-			// IsStarted.
-			mainFormStartedEvent.WaitOne(10000);
+			// If the form is not ready after 10 seconds, or its thread failed, Start returns and
+			// IsStarted stays false.
+			if (!mainFormStartedEvent.WaitOne(10000))
+				return;
 			Logger.Write("SKYPE integration is now started");
 
 			IsStarted = true;
