@@ -213,6 +213,18 @@ namespace BluetoothDongle
             }
         }
 
+        /// <summary>
+        /// Ends a connection only as it stands: over classic Bluetooth, at the GN protocol address
+        /// the dongle reaches its device at.
+        /// </summary>
+        public void Disconnect(string bluetoothAddress, bool isClassic, int gnpAddress)
+        {
+            if (isClassic && gnpAddress == ConnectedGnpAddress)
+            {
+                this.Disconnect(bluetoothAddress);
+            }
+        }
+
         public void Delete(string bluetoothAddress)
         {
             var device = this.Find(bluetoothAddress);

@@ -385,7 +385,7 @@ namespace BluetoothDongle
 
         public void DisconnectAddress(string bluetoothAddress, bool isClassic, byte gnpAddress)
         {
-            this.radio.Disconnect(bluetoothAddress);
+            this.radio.Disconnect(bluetoothAddress, isClassic, gnpAddress);
         }
     }
 }

@@ -84,6 +84,14 @@ namespace Tests.ShellDevices
             // With nothing left to apply, a write is an error.
             this.Send("RequestSettingWriteMessageBag", new RequestSettingWriteMessageBag { Id = id });
             Assert.Equal("Unable to apply changes", this.colleague.WaitFor<ReportEndUserErrorMessageBag>(e => e.Id == id).Error.Title);
+
+            // A read that fails is an error, and the next model shows the settings enabled again.
+            device.Values.Remove(5009);
+            this.colleague.Clear();
+            this.Send("RequestSettingReadMessageBag", new RequestSettingReadMessageBag { Id = id, ReportEndUserError = true });
+            Assert.Equal("Unable to detect device settings", this.colleague.WaitFor<ReportEndUserErrorMessageBag>(e => e.Id == id).Error.Title);
+            this.Send(RequestSettingInvokeMessageBag.MessageKey, new RequestSettingInvokeMessageBag { Id = id, SettingId = tone.Id });
+            this.colleague.WaitForModel(m => m.Id == id && Setting(m, "Tone setting").Enabled);
         }
 
         [Fact]

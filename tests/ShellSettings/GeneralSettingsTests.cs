@@ -64,6 +64,10 @@ namespace Tests.ShellSettings
             Assert.False(next.ShowNotConnectedDevicesInDashboard);
             Assert.Null(store.GetGeneralSetting("ShowBalloon"));
             Assert.Equal(14, store.GetAll().Length);
+
+            // A two-part version stored by an older program reads back as it is.
+            store.GetGeneralSetting("IntroShownForVersion").Value = "2.5";
+            Assert.Equal(new Version(2, 5), new Configuration(appSettings, store, new InMemoryCachedDeviceAccess()).GeneralSettings.IntroShownForVersion);
         }
 
         [Fact]

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Entity.Migrations;
+using System.Data.Entity.Migrations.Model;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
 using System.Resources;
 using Shell.Domain.Model.Configuration.Repository.Migrations;
 using Xunit;
@@ -33,6 +38,23 @@ namespace Tests.ShellSettings
             Assert.Contains("EntitySet Name=\"CachedDevices\"", initial);
             Assert.DoesNotContain("IsNpsRated", initial);
             Assert.Contains("ColumnName=\"IsNpsRated\"", npsRating);
+        }
+
+        [Fact]
+        public void TheInitialMigrationCreatesTheSettingsColumnsThatEachTargetModelMaps()
+        {
+            var migration = new InitialCreate();
+            migration.Up();
+            var operations = (IEnumerable<MigrationOperation>)typeof(DbMigration).GetProperty("Operations", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(migration);
+            var settings = operations.OfType<CreateTableOperation>().Single(table => table.Name == "dbo.GeneralSettings");
+
+            // The columns of Repository.GeneralSetting: Name, a required Type and an optional Value.
+            Assert.Equal(new[] { "Name 60 False", "Type 20 False", "Value 200 " }, settings.Columns.Select(c => c.Name + " " + c.MaxLength + " " + c.IsNullable));
+            foreach (var target in new[] { Model(typeof(InitialCreate)), Model(typeof(NpsRatingAttribute)) })
+            {
+                Assert.Contains("<ScalarProperty Name=\"Type\" ColumnName=\"Type\" />", target);
+                Assert.Contains("<Property Name=\"Value\" Type=\"nvarchar\" MaxLength=\"200\" Nullable=\"true\" />", target);
+            }
         }
     }
 }

@@ -53,6 +53,7 @@ namespace Tests.ShellSoftphone
                 service.Start();
                 queue.Start();
                 Wait(() => skype != null && skype.State.Connected, "Skype connected");
+                Assert.True(skype.SupportsAudioOutputDevice);
 
                 // The headset is plugged in: the service hands it to Skype, which takes it as its
                 // call control device.

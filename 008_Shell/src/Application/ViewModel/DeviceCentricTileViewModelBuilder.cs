@@ -205,7 +205,8 @@ namespace Shell.Application.ViewModel
                             else
                             {
                                 // Without an audio name, the product name is matched the same way.
-                                if (!device.Name.Contains(sp.AudioInputDevice) && !sp.AudioInputDevice.Contains(device.Name))
+                                // A device without a name matches nothing.
+                                if (device.Name == null || (!device.Name.Contains(sp.AudioInputDevice) && !sp.AudioInputDevice.Contains(device.Name)))
                                 {
                                     ss.Connected = false;
                                     ss.ShowInformation = true;

@@ -1008,6 +1008,10 @@ namespace Shell.Application.ViewModel
                         // Last() is the most recently added tile still present.
                         this.SelectedDevice = this.DeviceCentricElements.Last();
                     }
+                    else
+                    {
+                        this.SelectedDevice = null;
+                    }
                 }
 
                 // Set visibility of the DeviceCentricTileViewModel collection based on whether we have Fenlario devices to show or not

@@ -43,8 +43,16 @@ namespace Shell.Technical_Services.DataAccess
             {
                 context.Set<T>().Add(t);
                 // If SaveChanges throws, the cache is not reloaded and keeps its previous
-                // contents.
-                context.SaveChanges();
+                // contents, and the entity is detached so that later saves do not retry it.
+                try
+                {
+                    context.SaveChanges();
+                }
+                catch
+                {
+                    context.Entry(t).State = EntityState.Detached;
+                    throw;
+                }
                 UpdateCache();
             }
         }

@@ -382,10 +382,10 @@ namespace Shell.Application.ViewModel.Menu
                                 }
                             }
 
-                            // Dongles missing from the message are removed; an empty BleDongles
-                            // list removes them all. The ToList snapshot avoids modifying
-                            // BleEnablers while enumerating it.
-                            this.BleEnablers.Where(bleEnablerViewModel => messageBag.BleDongles.All(d => d.SerialNumber != bleEnablerViewModel.SerialNumber)).ToList().ForEach(d => this.BleEnablers.Remove(d));
+                            // Dongles missing from the message are removed, each after its Cleanup
+                            // as on leaving the page; an empty BleDongles list removes them all.
+                            // The ToList snapshot avoids modifying BleEnablers while enumerating it.
+                            this.BleEnablers.Where(bleEnablerViewModel => messageBag.BleDongles.All(d => d.SerialNumber != bleEnablerViewModel.SerialNumber)).ToList().ForEach(d => { d.Cleanup(); this.BleEnablers.Remove(d); });
                             ShowIntroText = Enablers.Count == 0 && BleEnablers.Count == 0;
                         }
                     });

@@ -152,7 +152,7 @@ namespace Shell.Application.ViewModel.Menu
             // Once IsInitialized is true, incoming configuration bags are ignored, so they can no
             // longer overwrite the toggles. Nothing here sets it back to false, so only bags that
             // arrive before the first timer tick, or before leaving the screen, are applied. This
-            // check runs outside the lock.
+            // check runs outside the lock, and again under it.
             if (this.IsInitialized)
             {
                 return;
@@ -162,6 +162,11 @@ namespace Shell.Application.ViewModel.Menu
             // update.
             lock (this.lockObject)
             {
+                if (this.IsInitialized)
+                {
+                    return;
+                }
+
                 this.ShowDashboard = messageBag.ShowDashboard;
                 this.ShowNotConnectedDevicesInDashboard = messageBag.ShowNotConnectedDevicesInDashboard;
                 this.AutoCheckForUpdates = messageBag.AutoCheckForUpdates;

@@ -123,7 +123,7 @@ namespace Shell.Application.ViewModel.Settings
                 Filter = Filter,
                 Title = DialogTitle,
                 FileName = FileName,
-                CheckFileExists = FileExists,
+                CheckFileExists = CheckFileExist,
                 InitialDirectory = InitialDirectory,
               };
 

@@ -195,9 +195,10 @@ namespace Shell.Domain.Model.CheckForUpdateService
                 {
                     if (!String.IsNullOrEmpty(nodes[0].InnerText))
                     {
-                        // Parsed with the current culture. An unparsable date, version or URL
-                        // throws, and the general catch reports the exception message.
-                        versionInfo.ReleaseDate = DateTime.Parse(nodes[0].InnerText);
+                        // Parsed with the invariant culture, whatever the client's. An unparsable
+                        // date, version or URL throws, and the general catch reports the exception
+                        // message.
+                        versionInfo.ReleaseDate = DateTime.Parse(nodes[0].InnerText, CultureInfo.InvariantCulture);
                     }
                 }
                 else

@@ -408,8 +408,16 @@ namespace Shell.Domain.Model.CheckForUpdateService
                 // that point. The message prints .Hours, which leaves out whole days.
                 Logger.Write(String.Format("CheckForUpdateService: No network connection is available. Will retry in {0} hours.", NO_NETWORK_RETRY_DELAY.Hours));
 
-                // Reschedule next timer callback
-                pollTimer.Change(NO_NETWORK_RETRY_DELAY, configuration.UpdateCheckInterval);
+                // Reschedule next timer callback. Stop or a configuration change may have
+                // disposed and nulled the timer on another thread meanwhile.
+                var timer = pollTimer;
+                try
+                {
+                    timer?.Change(NO_NETWORK_RETRY_DELAY, configuration.UpdateCheckInterval);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
                 return;
             }
 

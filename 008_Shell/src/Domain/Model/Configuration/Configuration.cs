@@ -955,8 +955,9 @@ namespace Shell.Domain.Model.Configuration
                 if (needsSave)
                 {
                     // Monitor locks are re-entrant, so calling a method that locks
-                    // generalSettingsLockObject again on this thread does not block.
-                    this.SaveDirectUpdateInfo(DirectUpdateInfo);
+                    // generalSettingsLockObject again on this thread does not block. The write is
+                    // forced, as the model compared with itself shows no change.
+                    this.SaveDirectUpdateInfo(DirectUpdateInfo, true);
                 }
             }
 
@@ -1068,7 +1069,8 @@ namespace Shell.Domain.Model.Configuration
                 }
 
                 if ((updateInfoModel.LatestVersion != null && DirectUpdateInfo.LatestVersion != null
-                    || (updateInfoModel.LatestVersion != null && !updateInfoModel.LatestVersion.Equals(DirectUpdateInfo.LatestVersion)))
+                    || (updateInfoModel.LatestVersion != null && !updateInfoModel.LatestVersion.Equals(DirectUpdateInfo.LatestVersion))
+                    || (updateInfoModel.LatestVersion == null && DirectUpdateInfo.LatestVersion != null))
                     || forceWrite)
                 {
                     GeneralSetting latestVersionSetting = generalSettingsAccess.GetGeneralSetting("DirectLatestVersion");

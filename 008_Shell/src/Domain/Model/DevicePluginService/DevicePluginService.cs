@@ -193,10 +193,11 @@ namespace Shell.Domain.Model.DevicePluginService
                 }
 
                 // A device in firmware update mode gets no plugin, is not added to the list and
-                // raises no event.
+                // raises no event. The plugin created for it is released.
                 if (devicePlugin is IFirmwareUpdateFeature && (devicePlugin as IFirmwareUpdateFeature).IsInFirmwareUpdateMode)
                 {
                     Logger.Write(String.Format("Device ({0} - {1}) detected in firmware update mode.", devicePlugin.ProductName, devicePlugin.SerialNumber));
+                    devicePlugin.Dispose();
                     return;
                 }
                 // The softphone is applied and protected settings set before the plugin is

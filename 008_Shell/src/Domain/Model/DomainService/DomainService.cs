@@ -605,6 +605,13 @@ namespace Shell.Domain.Model.DomainService
                     }
                     catch (Exception exception)
                     {
+                        // The device is no longer loading, so later models show its settings
+                        // enabled again.
+                        lock (loadingSettingsPluginIds)
+                        {
+                            loadingSettingsPluginIds.Remove(bag.Id);
+                        }
+
                         // Callers may ask for silent reads. The failure is then only passed to
                         // error reporting and never shown to the user.
                         if (bag.ReportEndUserError)

@@ -281,7 +281,7 @@ namespace Shell.Domain.Model.FeatureService
                     try
                     {
                         // Get the ble dongle
-                        var foundDongle = this.usbDevicePlugins[serialNumber];
+                        var foundDongle = this.usbDevicePlugins.FirstOrDefault(plugin => plugin.Key == serialNumber).Value;
                         if (foundDongle == null)
                         {
                             return;
@@ -336,7 +336,7 @@ namespace Shell.Domain.Model.FeatureService
                     try
                     {
                         // Get the ble dongle
-                        var foundDongle = this.usbDevicePlugins[serialNumber];
+                        var foundDongle = this.usbDevicePlugins.FirstOrDefault(plugin => plugin.Key == serialNumber).Value;
                         if (foundDongle == null)
                         {
                             return;
@@ -385,7 +385,7 @@ namespace Shell.Domain.Model.FeatureService
                 {
                     try
                     {
-                        var foundDongle = this.usbDevicePlugins[serialNumber];
+                        var foundDongle = this.usbDevicePlugins.FirstOrDefault(plugin => plugin.Key == serialNumber).Value;
                         if (foundDongle == null)
                         {
                             return;
@@ -486,7 +486,7 @@ namespace Shell.Domain.Model.FeatureService
                 {
                     try
                     {
-                        var foundDongle = this.usbDevicePlugins[serialNumber];
+                        var foundDongle = this.usbDevicePlugins.FirstOrDefault(plugin => plugin.Key == serialNumber).Value;
                         if (foundDongle == null)
                         {
                             return;
@@ -543,7 +543,7 @@ namespace Shell.Domain.Model.FeatureService
                 {
                     try
                     {
-                        var foundDongle = this.usbDevicePlugins[serialNumber];
+                        var foundDongle = this.usbDevicePlugins.FirstOrDefault(plugin => plugin.Key == serialNumber).Value;
                         if (foundDongle == null)
                         {
                             return;
@@ -560,10 +560,13 @@ namespace Shell.Domain.Model.FeatureService
 
                         if (bleDongle.CanDisconnectAddress)
                         {
-                            // Unlike the implicit disconnect in ConnectAddress, this always passes
-                            // a non-classic connection and defaultGnpAddress, whatever the
-                            // device's real connection info is.
-                            bleDongle.DisconnectAddress(targetBluetoothAddress, false, defaultGnpAddress);
+                            // As in the implicit disconnect in ConnectAddress, the connection is
+                            // named as the pairing list has it; an address not in the list is taken
+                            // as a non-classic connection at defaultGnpAddress.
+                            var device = scanner.PairingList.FirstOrDefault(d => d.BluetoothAddress == targetBluetoothAddress);
+                            bleDongle.DisconnectAddress(targetBluetoothAddress,
+                                device != null && device.ConnectionInfo.ConnectionType == BluetoothConnectionType.Classic,
+                                device != null ? (byte)device.ConnectionInfo.GnpAddress : defaultGnpAddress);
                         }
                     }
                     catch (Exception exception)

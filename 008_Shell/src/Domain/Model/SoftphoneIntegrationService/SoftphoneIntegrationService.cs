@@ -145,9 +145,12 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
                 }
             }
 
-            foreach (var softphoneIntegrationModel in softphoneIntegrationModels)
+            lock (softphoneIntegrationModels)
             {
-                softphoneIntegrationModel.SoftphoneInFocus = id;
+                foreach (var softphoneIntegrationModel in softphoneIntegrationModels)
+                {
+                    softphoneIntegrationModel.SoftphoneInFocus = id;
+                }
             }
 
 
@@ -508,6 +511,8 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
                         CallControlDevice = softphoneIntegrationPart.CallControlDevice,
                         SupportsAudioInputDevice = softphoneIntegrationPart.IsAudioInputDeviceSupported,
                         AudioInputDevice = softphoneIntegrationPart.AudioInputDevice,
+                        SupportsAudioOutputDevice = softphoneIntegrationPart.IsAudioOutputDeviceSupported,
+                        AudioOutputDevice = softphoneIntegrationPart.AudioOutputDevice,
                         SoftphoneSettingGroups = softphoneSettings?.ToSoftphoneSettingGroups()
                     };
 

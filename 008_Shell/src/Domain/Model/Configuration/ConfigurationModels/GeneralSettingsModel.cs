@@ -27,9 +27,10 @@ namespace Shell.Domain.Model.Configuration.ConfigurationModels
             // Manually deep copy objects
             copy.NpsDashboardAction = (this.NpsDashboardAction != null) ? (string)String.Copy(this.NpsDashboardAction) : null;
             DateTime dateTime = this.NpsDashboardActionTimestamp;
-            copy.NpsDashboardActionTimestamp = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second);
+            copy.NpsDashboardActionTimestamp = new DateTime(dateTime.Ticks, dateTime.Kind);
             Version version = this.IntroShownForVersion;
-            copy.IntroShownForVersion = (version != null) ? new Version(version.Major, version.Minor, version.Build, version.Revision) : new Version(0, 0, 0, 1);
+            // Clone keeps a two- or three-part version as it is.
+            copy.IntroShownForVersion = (version != null) ? (Version)version.Clone() : new Version(0, 0, 0, 1);
 
             return copy;
         }

@@ -40,8 +40,8 @@ namespace Shell.Domain.Model.Configuration.Repository.Migrations
                 c => new
                     {
                         Name = c.String(nullable: false, maxLength: 60),
-                        Value = c.String(nullable: false, maxLength: 20),
-                        Key = c.String(maxLength: 200),
+                        Type = c.String(nullable: false, maxLength: 20),
+                        Value = c.String(maxLength: 200),
                     })
                 .PrimaryKey(t => t.Name);
             
