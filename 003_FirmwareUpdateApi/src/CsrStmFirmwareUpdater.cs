@@ -1437,10 +1437,12 @@ namespace FirmwareUpdateApi
         {
             if (sendFirmwareUpdateCompletedCmd)
             {
+                IUsbHidDevice usbHidDevice = null;
+                IGnProtocol gnProtocol = null;
                 try
                 {
-                    IUsbHidDevice usbHidDevice = new UsbHidDevice.UsbHidDevice(deviceInfo);
-                    IGnProtocol gnProtocol = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(usbHidDevice);
+                    usbHidDevice = new UsbHidDevice.UsbHidDevice(deviceInfo);
+                    gnProtocol = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(usbHidDevice);
                     // Tells the device that the whole update has finished. Success is reported
                     // only after a response arrives. On an exception, DeviceReconfigureFailed is
                     // reported instead, and Cleanup runs in both cases.
@@ -1462,6 +1464,8 @@ namespace FirmwareUpdateApi
                 catch (Exception ex)
                 {
                     Trace.WriteLine("GNP_FWU_SYS_COMPL command failed with exception:" + ex.Message);
+                    if (gnProtocol != null) ((IDisposable)gnProtocol).Dispose();
+                    if (usbHidDevice != null) ((IDisposable)usbHidDevice).Dispose();
                     if (ProgressChanged != null) ProgressChanged(0, FirmwareUpdateProgressStatus.DeviceReconfigureFailed, true,
                                                                 "System update complete command failed");
                 }

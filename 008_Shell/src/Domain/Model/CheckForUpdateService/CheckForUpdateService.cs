@@ -42,6 +42,8 @@ namespace Shell.Domain.Model.CheckForUpdateService
 
         public void Start()
         {
+            stopped = false;
+
             // If the setting is off here, no timer exists until a configuration change turns it
             // on.
             if (configuration.GeneralSettings.AutoCheckForUpdates)
@@ -56,6 +58,7 @@ namespace Shell.Domain.Model.CheckForUpdateService
 
         public void Stop()
         {
+            stopped = true;
             StopTimer();
         }
 
@@ -430,6 +433,12 @@ namespace Shell.Domain.Model.CheckForUpdateService
 
         private void OnConfigurationChanged()
         {
+            // A stopped service leaves the timer off until Start.
+            if (stopped)
+            {
+                return;
+            }
+
             // Acts only when the state changes, so repeated ConfigurationChanged events with the
             // same setting leave a running timer untouched.
             if ((pollTimer != null) && !configuration.GeneralSettings.AutoCheckForUpdates)
@@ -459,6 +468,10 @@ namespace Shell.Domain.Model.CheckForUpdateService
         /// that.
         /// </summary>
         private System.Threading.Timer pollTimer;
+        /// <summary>
+        /// Set by Stop and cleared by Start.
+        /// </summary>
+        private bool stopped;
         private readonly IConfiguration configuration;
         private readonly IWorkQueue workQueue;
         private IMediatorFacade mediatorFacade;
