@@ -40,7 +40,7 @@ namespace Tests.ShellViews
 
         private static XDocument View(string name, [CallerFilePath] string testFile = null)
         {
-            return XDocument.Load(Path.Combine(Path.GetDirectoryName(testFile), "..", "..", "008_Shell", "src", "Presentation", "View", name));
+            return XDocument.Load(Path.Combine(Path.GetDirectoryName(testFile), "..", "..", "Shell", "src", "Presentation", "View", name));
         }
     }
 }
