@@ -371,10 +371,10 @@ namespace BIZ2400_II
             // The factory is initialised with the embedded parameter definitions and a settings
             // file under the user's roaming application data before any device is created from it.
             XDocument parameters = DeviceParametersDoc();
-            string loggerFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Contoso\Direct\BIZ2400_II_DeviceSettings.xml");
+            string settingsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Contoso\Direct\BIZ2400_II_DeviceSettings.xml");
             Logger.Write("BIZ2400_II: Creating HID device factory");
             jabraHidDeviceFactory = new FenlarioHidDeviceFactory();
-            jabraHidDeviceFactory.Initialize(parameters, loggerFullPath, false);
+            jabraHidDeviceFactory.Initialize(parameters, settingsFilePath, false);
 
             device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);
             if (device == null)
