@@ -284,7 +284,7 @@ namespace HANDSET450
 
             List<string> softphoneNames =
                 availableSoftphoneInfos
-                .Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name)
+                .Select(softphone => softphone.Name)
                 .ToList();
             // At this point availableSoftphoneInfos holds only the Standard entry, so index 0
             // always exists. The full list is set later by the AvailableSoftphones setter.
@@ -692,7 +692,7 @@ namespace HANDSET450
                     // Update softphone options
                     List<string> softphoneNames =
                         availableSoftphoneInfos
-                        .Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name)
+                        .Select(softphone => softphone.Name)
                         .ToList();
 
                     SoftphoneInfo selSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => sp_guid.Equals(softphoneInfo.Id)).FirstOrDefault();
@@ -827,7 +827,7 @@ namespace HANDSET450
                     SoftphoneInfo softphoneInfo = availableSoftphoneInfos.Where(softphone => softphoneGuid.Equals(softphone.Id)).FirstOrDefault();
                     List<string> softphoneNames =
                         availableSoftphoneInfos
-                        .Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name)
+                        .Select(softphone => softphone.Name)
                         .ToList();
                     // Find the name of the currently selected soft phone and store that name as the selected value
                     string softphoneName = (softphoneInfo != null ? softphoneInfo.Name : availableSoftphoneInfos[0].Name);
