@@ -69,7 +69,7 @@ namespace BIZ2400_II
                     false, // Do not include in configuration file
                     new StaticTextSettingValue(name));
 
-            mobilePhoneGroup = new SettingsGroup(mobilePhoneGroupGuid, mobilePhoneGroupName, (string)null, true, new List<Setting>() { mobileNameSetting });
+            mobilePhoneGroup = new SettingsGroup(mobilePhoneGroupGuid, mobilePhoneGroupName, null, true, new List<Setting>() { mobileNameSetting });
         }
 
         public override void UpdateSettingsFromDevice()

@@ -130,7 +130,7 @@ namespace HANDSET450
 				Logger.Write(string.Format("HANDSET450: Creating device instance for {0}", id.DevicePath));
 				// A null device aborts construction, so a constructed normal-mode instance always
 				// starts with device set.
-				device = (DeviceApi.IDevice)jabraHidDeviceFactory.CreateInstance(id.DevicePath);
+				device = jabraHidDeviceFactory.CreateInstance(id.DevicePath);
 				if (device == null)
 				{
 					// No object is left for Dispose to be called on, so the factory is released here.

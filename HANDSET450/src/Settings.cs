@@ -359,7 +359,7 @@ namespace HANDSET450
                 deviceSettings[muteReminderSettingGuid],
                 deviceSettings[ringToneSettingGuid]
             };
-            handSetGroup = new SettingsGroup(handsetGroupGuid, handsetGroupName, (string)null, true, handSetGroupEntries);
+            handSetGroup = new SettingsGroup(handsetGroupGuid, handsetGroupName, null, true, handSetGroupEntries);
 
             List<Setting> softphoneGroupEntries = new List<Setting>()
             {
@@ -369,13 +369,13 @@ namespace HANDSET450
                 deviceSettings[pcAudioControlGuid],
                 deviceSettings[enableCommunicationLinkControlGuid]
             };
-            softphoneGroup = new SettingsGroup(softphoneGroupGuid, softphoneGroupName, (string)null, false, softphoneGroupEntries);
+            softphoneGroup = new SettingsGroup(softphoneGroupGuid, softphoneGroupName, null, false, softphoneGroupEntries);
 
             productInfoGroup =
                 new SettingsGroup(
                     productInfoGroupGuid,
                     productInfoGroupName,
-                    (string)null,
+                    null,
                     false,
                     new List<Setting>()
                     {
