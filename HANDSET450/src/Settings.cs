@@ -432,8 +432,7 @@ namespace HANDSET450
             isPasswordProtected = false;
             try
             {
-                byte[] tmp = device.GetByteArrayParameter(passwordParameterId);
-                foreach (byte passwordByte in tmp)
+                foreach (byte passwordByte in device.GetByteArrayParameter(passwordParameterId))
                 {
                     if (passwordByte != 0)
                     {
