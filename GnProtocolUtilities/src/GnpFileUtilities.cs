@@ -197,7 +197,7 @@ namespace GnProtocolUtilities
 
             // Byte 2 of the first reply gives the number of directory entries, and each one is
             // fetched with a separate request.
-            Int32 numBlocksAvailable = (Int32)response.Data[2];
+            Int32 numBlocksAvailable = response.Data[2];
 
             for (int blockNum = 0; blockNum < numBlocksAvailable; blockNum++)
             {
