@@ -163,7 +163,7 @@ namespace GnProtocolUtilities
                                     Command = GNP_FILE_CMD,
                                     Type = GnProtocol.GnpPacket.PacketType.Cack,
                                     DestinationAddress = gnpDestinationAddress,
-                                    Data = new Byte[] { 0x00, 0x80 }
+                                    Data = new Byte[] { GNP_FILE_WRITE_CMD, CANCEL << 6 }
                                 };
 
                                 gnpInterface.SendGnProtocolPacketAndWaitForResponse(packet);
