@@ -168,9 +168,9 @@ namespace Evolve75e_Part.Settings
             {
                 return new ReadOnlyCollection<SettingsGroup>(new List<SettingsGroup>
                 {
-                    new SettingsGroup(headsetGroupGuid, "Headset", (string)null, true, headsetSettings.Select(s => s.Setting).ToList()),
-                    new SettingsGroup(softphoneGroupGuid, "Softphone (PC)", (string)null, false, softphoneSettings.Select(s => s.Setting).ToList()),
-                    new SettingsGroup(productInfoGroupGuid, "Product Information", (string)null, false, productInfoSettings.Select(s => s.Setting).ToList())
+                    new SettingsGroup(headsetGroupGuid, "Headset", null, true, headsetSettings.Select(s => s.Setting).ToList()),
+                    new SettingsGroup(softphoneGroupGuid, "Softphone (PC)", null, false, softphoneSettings.Select(s => s.Setting).ToList()),
+                    new SettingsGroup(productInfoGroupGuid, "Product Information", null, false, productInfoSettings.Select(s => s.Setting).ToList())
                 });
             }
         }
