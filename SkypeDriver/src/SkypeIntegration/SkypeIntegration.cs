@@ -281,12 +281,12 @@ namespace SkypeIntegration
 		{
 			try
 			{
-				Action<UsbHidDeviceInfo> device = (a) => mainForm.DeviceAdded(deviceinfo);
+				Action<UsbHidDeviceInfo> d = (device) => mainForm.DeviceAdded(deviceinfo);
 				// The call is skipped when no form exists. Otherwise it runs on the form's thread,
 				// and any exception is logged, not rethrown.
 				if (mainForm != null)
 				{
-					mainForm.Invoke(device, deviceinfo);
+					mainForm.Invoke(d, deviceinfo);
 				}
 
 			}
