@@ -895,7 +895,7 @@ namespace Shell.Application.ViewModel
                     return;
                 }
 
-                bool isActivatingDeviceFromButt;
+                bool isActivatingDevice;
 
                 bool isNewDevice;
                 DeviceCentricTileViewModel deviceCentricTileViewModel;
@@ -907,7 +907,7 @@ namespace Shell.Application.ViewModel
                     // Read before the tile is updated from the message, so IsOffline still holds
                     // the previous state. This is true only when a known device goes from offline
                     // to online.
-                    isActivatingDeviceFromButt = deviceCentricTileViewModel.IsOffline
+                    isActivatingDevice = deviceCentricTileViewModel.IsOffline
                                             && !message.DeviceDataModel.IsOffline;
 
                     DeviceCentricTileViewModelBuilder.UpdateDeviceCentricTileViewModel(message.DeviceDataModel, deviceCentricTileViewModel, this.mediatorFacade);
@@ -917,7 +917,7 @@ namespace Shell.Application.ViewModel
                     deviceCentricTileViewModel = DeviceCentricTileViewModelBuilder.CreateDeviceCentricTileViewModel(message.DeviceDataModel, this.win32Service, this.mediatorFacade);
                     isNewDevice = true;
                     // For a new tile, "activating" simply means it arrived already online.
-                    isActivatingDeviceFromButt = deviceCentricTileViewModel.IsOnline;
+                    isActivatingDevice = deviceCentricTileViewModel.IsOnline;
 
                     this.DeviceCentricElements.Add(deviceCentricTileViewModel);
                     // The dictionary and the collection must stay in step. The collection gives
@@ -946,7 +946,7 @@ namespace Shell.Application.ViewModel
                     }
                     else
                     {
-                        if (isActivatingDeviceFromButt)
+                        if (isActivatingDevice)
                         {
                             this.SelectedDevice = deviceCentricTileViewModel;
                         }
