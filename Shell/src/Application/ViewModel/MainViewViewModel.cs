@@ -382,12 +382,12 @@ namespace Shell.Application.ViewModel
         private void OpenError()
         {
             // The same message both shows and closes the error window, so each call toggles it.
-            Messenger.Default.Send<string>("ShowOrCloseErrorWindow", (object)"ShowOrCloseErrorWindow");
+            Messenger.Default.Send<string>("ShowOrCloseErrorWindow", "ShowOrCloseErrorWindow");
         }
 
         private void ResetError()
         {
-            Messenger.Default.Send<string>("ShowOrCloseErrorWindow", (object)"ShowOrCloseErrorWindow");
+            Messenger.Default.Send<string>("ShowOrCloseErrorWindow", "ShowOrCloseErrorWindow");
             // The reset request goes out after the window toggle; errors arriving in reply come
             // back through ReportErrorsHandler.
             this.mediatorFacade.NotifyColleagues("RequestErrorsResetMessageBag", new RequestErrorsResetMessageBag());
@@ -404,37 +404,37 @@ namespace Shell.Application.ViewModel
             Logger.Write("[Track:UI Interaction.Device page]", "RI");
             // Navigation targets are matched by string: the listener for the "Navigating" token
             // must use these exact view names.
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToDeviceHomeView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToDeviceHomeView");
         }
 
         private void NavigateToGettingStartedView()
         {
             Logger.Write("[Track:UI Interaction.Help page]", "RI");
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToGettingStartedView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToGettingStartedView");
         }
 
         private void NavigateToDevicePairingView()
         {
             Logger.Write("[Track:UI Interaction.Bluetooth page]", "RI");
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToDevicePairingView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToDevicePairingView");
         }
 
         private void NavigateToGeneralSettingsView()
         {
             Logger.Write("[Track:UI Interaction.Settings page]", "RI");
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToGeneralSettingsView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToGeneralSettingsView");
         }
 
         private void NavigateToUpdatesView()
         {
             Logger.Write("[Track:UI Interaction.Updates page]", "RI");
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToUpdatesView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToUpdatesView");
         }
 
         private void NavigateToFeedbackView()
         {
             Logger.Write("[Track:UI Interaction.Feedback page]", "RI");
-            Messenger.Default.Send<string>("Navigating", (object)"NavigateToFeedbackView");
+            Messenger.Default.Send<string>("Navigating", "NavigateToFeedbackView");
         }
         #endregion
 
