@@ -129,8 +129,7 @@ namespace Shell.Application.ViewModel.Settings
 
             // ShowDialog returns bool?, and only true means a file was confirmed. Cancel or close
             // sends nothing.
-            var result = openFileDialog.ShowDialog();
-            if (result == true)
+            if (openFileDialog.ShowDialog() == true)
             {
                 // Set through the property first, so FileExists and the bindings are refreshed and
                 // the message below carries the new path.

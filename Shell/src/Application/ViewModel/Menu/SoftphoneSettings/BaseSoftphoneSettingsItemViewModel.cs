@@ -41,9 +41,8 @@ namespace Shell.Application.ViewModel.Menu.SoftphoneSettings
         /// </summary>
         private void SaveCommandExecute()
         {
-            var updateSoftphoneSettingsMessageBag = new UpdateSoftphoneSettingsMessageBag {SoftphoneSetting = softphoneSetting};
             // Receivers subscribe by this exact string key.
-            mediatorFacade.NotifyColleagues("UpdateSoftphoneSettingsMessageBag", updateSoftphoneSettingsMessageBag);
+            mediatorFacade.NotifyColleagues("UpdateSoftphoneSettingsMessageBag", new UpdateSoftphoneSettingsMessageBag {SoftphoneSetting = softphoneSetting});
         }
     }
 }
