@@ -132,8 +132,7 @@ namespace Shell.Domain.Model.DomainService
         /// <param name="devicePlugin">The device see.</param>
         internal static void Save(string fileName, IDevicePluginAdapter devicePlugin)
         {
-            const string root = rootNodeName;
-            var rootElement = new XElement(root);
+            var rootElement = new XElement(rootNodeName);
             foreach (SettingsGroup group in devicePlugin.Settings.SettingsGroups)
             {
                 foreach (Setting setting in group.Settings)

@@ -25,7 +25,7 @@ namespace Shell.Domain.Model.Configuration.ConfigurationModels
             GeneralSettingsModel copy = (GeneralSettingsModel)this.MemberwiseClone();
 
             // Manually deep copy objects
-            copy.NpsDashboardAction = (this.NpsDashboardAction != null) ? (string)String.Copy(this.NpsDashboardAction) : null;
+            copy.NpsDashboardAction = (this.NpsDashboardAction != null) ? String.Copy(this.NpsDashboardAction) : null;
             DateTime dateTime = this.NpsDashboardActionTimestamp;
             copy.NpsDashboardActionTimestamp = new DateTime(dateTime.Ticks, dateTime.Kind);
             Version version = this.IntroShownForVersion;
