@@ -174,12 +174,12 @@ namespace Shell.Domain.Model.DomainService
             }
 
             // Add OS information to report
-            var OsInformation = string.Join(Environment.NewLine, Technical_Services.OsInformation.GetList());
-            ZipPackaging.AddTextFileToZip(bag.FileName, "OsInformation.txt", OsInformation, @".\");
+            var osInformation = string.Join(Environment.NewLine, Technical_Services.OsInformation.GetList());
+            ZipPackaging.AddTextFileToZip(bag.FileName, "OsInformation.txt", osInformation, @".\");
 
             // Add Installed Software information to report
-            var InstalledSoftware = string.Join(Environment.NewLine, Technical_Services.InstalledSoftware.GetList());
-            ZipPackaging.AddTextFileToZip(bag.FileName, "InstalledSoftware.txt", InstalledSoftware, @".\");
+            var installedSoftware = string.Join(Environment.NewLine, Technical_Services.InstalledSoftware.GetList());
+            ZipPackaging.AddTextFileToZip(bag.FileName, "InstalledSoftware.txt", installedSoftware, @".\");
         }
     }
 }

@@ -1606,9 +1606,9 @@ namespace Shell.Domain.Model.DomainService
 
             mediatorFacade.NotifyColleagues("UpdateProductUpdateInfosMessageBag", message);
 
-            var updateAvailalbe = message.ProductInfos.Any(info => info.IsUpdateAvailable);
+            var updateAvailable = message.ProductInfos.Any(info => info.IsUpdateAvailable);
 
-            if (raiseBalloon && configuration.Visible && updateAvailalbe)
+            if (raiseBalloon && configuration.Visible && updateAvailable)
             {
                 mediatorFacade.NotifyColleagues("ShowDashboardMessageBag", new ShowDashboardMessageBag { ShowDashboard = true });
             }
@@ -1855,7 +1855,7 @@ namespace Shell.Domain.Model.DomainService
                 !devicePlugin.HasContext(DevicePluginAdapter.ContextType.UsbContext))
             {
                 mediatorFacade.NotifyColleagues("ReportApplyProgressMessageBag", new ReportApplyProgressMessageBag { CloseDialog = true });
-                var message2 = new ReportEndUserErrorMessageBag
+                var endUserMessage = new ReportEndUserErrorMessageBag
                                {
                                    Id = devicePlugin.GetHashCode(),
                                    Error = new ErrorItem
@@ -1868,7 +1868,7 @@ namespace Shell.Domain.Model.DomainService
                                            }
                                };
 
-                mediatorFacade.NotifyColleagues("ReportEndUserErrorMessageBag", message2);
+                mediatorFacade.NotifyColleagues("ReportEndUserErrorMessageBag", endUserMessage);
             }
 
             CreateDomainModelAndNotifyColleagues(devicePlugin, softphoneIntegrationService);
