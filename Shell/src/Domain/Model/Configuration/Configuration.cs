@@ -1020,21 +1020,21 @@ namespace Shell.Domain.Model.Configuration
 
                 if (updateInfoModel.IsUpdateAvailable != DirectUpdateInfo.IsUpdateAvailable || forceWrite)
                 {
-                    GeneralSetting updateAvailalbleSetting = generalSettingsAccess.GetGeneralSetting("DirectUpdateAvailable");
-                    if (updateAvailalbleSetting == null)
+                    GeneralSetting updateAvailableSetting = generalSettingsAccess.GetGeneralSetting("DirectUpdateAvailable");
+                    if (updateAvailableSetting == null)
                     {
-                        updateAvailalbleSetting = new GeneralSetting()
+                        updateAvailableSetting = new GeneralSetting()
                                                       {
                                                           Name = "DirectUpdateAvailable",
                                                           Type = "Bool",
                                                           Value = updateInfoModel.IsUpdateAvailable.ToString(),
                                                       };
-                        generalSettingsAccess.Add(updateAvailalbleSetting);
+                        generalSettingsAccess.Add(updateAvailableSetting);
                     }
                     else
                     {
-                        updateAvailalbleSetting.Value = updateInfoModel.IsUpdateAvailable.ToString();
-                        generalSettingsAccess.Update(updateAvailalbleSetting);
+                        updateAvailableSetting.Value = updateInfoModel.IsUpdateAvailable.ToString();
+                        generalSettingsAccess.Update(updateAvailableSetting);
                     }
 
                     DirectUpdateInfo.IsUpdateAvailable = updateInfoModel.IsUpdateAvailable;
