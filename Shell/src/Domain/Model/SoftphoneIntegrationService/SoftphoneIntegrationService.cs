@@ -347,10 +347,10 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
                 {
                     // Only parts that implement ISoftphoneSettings update their setting groups.
                     // For other parts the model keeps its current value.
-                    var softphoneIntegrationPart = spIntegrationPart as ISoftphoneSettings;
-                    if (softphoneIntegrationPart != null)
+                    var softphoneSettings = spIntegrationPart as ISoftphoneSettings;
+                    if (softphoneSettings != null)
                     {
-                        foundModel.SoftphoneSettingGroups = softphoneIntegrationPart?.ToSoftphoneSettingGroups();
+                        foundModel.SoftphoneSettingGroups = softphoneSettings?.ToSoftphoneSettingGroups();
                     }
                 }
             }
@@ -645,7 +645,7 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
                     // SelectMany yields the group once for each matching setting, so ChangeSetting
                     // runs once per setting with this Id. If the Id appears in two groups of one
                     // integration, it is changed twice with the same value.
-                    foreach (var setting in settings.Settings.SelectMany(settingGroup => settingGroup.Settings.Where(setting => setting.Id == bag.SoftphoneSetting.Id), (settingGroup, setting) => settingGroup))
+                    foreach (var settingGroup in settings.Settings.SelectMany(settingGroup => settingGroup.Settings.Where(setting => setting.Id == bag.SoftphoneSetting.Id), (settingGroup, setting) => settingGroup))
                     {
                         settings.ChangeSetting(bag.SoftphoneSetting.Id, value);
                     }
