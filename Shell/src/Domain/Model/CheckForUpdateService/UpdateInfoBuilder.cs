@@ -12,29 +12,25 @@ namespace Shell.Domain.Model.CheckForUpdateService
         {
             // Id is the adapter's hash code, so it identifies the device only while that code
             // stays the same.
-            ProductUpdateInfo updateInfo = new ProductUpdateInfo()
+            return new ProductUpdateInfo()
             {
                 Id = device.GetHashCode(),
                 ProductName = device.ProductName,
                 IsUpdateAvailable = device.IsUpdateAvailable,
                 HasReleaseNote = (device.LatestFirmwareVersionReleaseNoteUrl != null) ? true : false
             };
-
-            return updateInfo;
         }
 
         public static ProductUpdateInfo BuildApplicationProductInfo(IConfiguration configuration)
         {
             // Always reports a release note for the application, whatever URL is stored.
-            ProductUpdateInfo updateInfo = new ProductUpdateInfo()
+            return new ProductUpdateInfo()
             {
                 IsApplicationUpdate = true,
                 IsUpdateAvailable = configuration.DirectUpdateInfo.IsUpdateAvailable,
                 ProductName = configuration.ProductName,
                 HasReleaseNote = true
             };
-
-            return updateInfo;
         }
     }
 }

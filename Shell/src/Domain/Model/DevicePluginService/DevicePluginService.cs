@@ -519,8 +519,7 @@ namespace Shell.Domain.Model.DevicePluginService
 
         private static void SetXpressProtectedSetting(IDevicePlugin devicePlugin)
         {
-            List<int> protectedIds = XpressConfigurationReaderHelper.GetProtectedIds(devicePlugin);
-            devicePlugin.ProtectedParameterIds = protectedIds;
+            devicePlugin.ProtectedParameterIds = XpressConfigurationReaderHelper.GetProtectedIds(devicePlugin);
         }
 
 		private void TrackOfflineDeviceCount()

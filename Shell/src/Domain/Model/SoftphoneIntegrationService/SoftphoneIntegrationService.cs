@@ -210,8 +210,7 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
             {
                 foreach (var softphoneIntegrationModel in this.softphoneIntegrationModels)
                 {
-                    var clonedSoftphoneIntegrationModel = softphoneIntegrationModel.DeepClone();
-                    clonedModels.Add(clonedSoftphoneIntegrationModel);
+                    clonedModels.Add(softphoneIntegrationModel.DeepClone());
                 }
             }
             return clonedModels;
@@ -615,19 +614,16 @@ namespace Shell.Domain.Model.SoftphoneIntegrationService
         [MediatorMessageSink(nameof(RequestSoftphoneSettingsMessageBag))]
         private void RequestSoftphoneSettings(RequestSoftphoneSettingsMessageBag bag)
         {
-            ReportSoftphoneSettingsMessageBag reportSoftphoneSettingsMessageBag = CreateReportSoftphoneSettingsMessageBag();
-            mediatorFacade.NotifyColleagues<ReportSoftphoneSettingsMessageBag>(nameof(ReportSoftphoneSettingsMessageBag), reportSoftphoneSettingsMessageBag);
+            mediatorFacade.NotifyColleagues<ReportSoftphoneSettingsMessageBag>(nameof(ReportSoftphoneSettingsMessageBag), CreateReportSoftphoneSettingsMessageBag());
 
         }
 
         private ReportSoftphoneSettingsMessageBag CreateReportSoftphoneSettingsMessageBag()
         {
-            var softphoneSettings = new ReportSoftphoneSettingsMessageBag()
+            return new ReportSoftphoneSettingsMessageBag()
             {
                 SoftphoneIntegrationModels = GetClonedIntegrationDataModels()
             };
-
-            return softphoneSettings;
         }
 
 
