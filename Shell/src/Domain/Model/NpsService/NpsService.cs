@@ -30,7 +30,7 @@ namespace Shell.Domain.Model.NpsService
         /// A period of -1 ms equals Timeout.Infinite, so the timer fires only once,
         /// INITIAL_CHECK_DELAY (7 minutes) after it is started.
         /// </summary>
-        private readonly TimeSpan DISABLE_PERIODIC_CHECK_DELAY = new TimeSpan(0, 0, 0, 0, -1);
+        private readonly TimeSpan DISABLE_PERIODIC_CHECK_DELAY = new TimeSpan(0, 0, 0, 0, Timeout.Infinite);
 
         private Timer npsPopUpTimer;
 
