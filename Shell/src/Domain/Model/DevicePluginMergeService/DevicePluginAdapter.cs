@@ -490,7 +490,7 @@ namespace Shell.Domain.Model.DevicePluginMergeService
             get { return this.FromIdentifiers(id => id is ChildDeviceIdentifier ? ((ChildDeviceIdentifier)id).ChildDeviceMajorType : (id as OfflineDeviceIdentifier)?.MajorType, model => model.MajorType); }
         }
 
-        public int? Identfier
+        public int? Identifier
         {
             get { return this.FromIdentifiers(id => id is ChildDeviceIdentifier ? ((ChildDeviceIdentifier)id).ChildDeviceSubType : (id as OfflineDeviceIdentifier)?.SubType, model => model.SubType); }
         }

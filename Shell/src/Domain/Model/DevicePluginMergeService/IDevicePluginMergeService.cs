@@ -71,7 +71,7 @@ namespace Shell.Domain.Model.DevicePluginMergeService {
 		int? VendorId { get; }
 		int? ProductId { get; }
 		int? MajorType { get; }
-		int? Identfier { get; }
+		int? Identifier { get; }
 		string SkuId { get; }
 		string UsbDevicePath { get; }
 		Version LatestFirmwareVersion { get; set; }

@@ -220,7 +220,7 @@ namespace Shell.Domain.Model.NpsService
                     VendorId = plugin.VendorId?.ToString("X4"),
                     ProductId = plugin.ProductId?.ToString("X4"),
                     MajorType = plugin.MajorType?.ToString("X2"),
-                    Identifier = plugin.Identfier?.ToString("X2"),
+                    Identifier = plugin.Identifier?.ToString("X2"),
                     Esn = plugin.SerialNumber,
                     FirmwareVersion = plugin.FirmwareVersion?.ToString(),
                     IsRated = plugin.IsNpsRated,

@@ -19,7 +19,7 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
         {
             Logger.Write(string.Format("WirelessDevicePluginFabrication.Create for a {0}", deviceInfo.ChildDeviceName));
 
-            var deviceIdentifier = BuildChildDeviceIdentidierEx(deviceInfo);
+            var deviceIdentifier = BuildChildDeviceIdentifierEx(deviceInfo);
 
             // If several factories accept the identifier, the first in DeviceFamilyFactoryParts
             // order wins.
@@ -71,14 +71,14 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
         {
             Logger.Write(string.Format("WirelessDevicePluginFabrication.CanCreate for a {0}", deviceInfo.ChildDeviceName));
             
-            var deviceIdentifier = BuildChildDeviceIdentidierEx(deviceInfo);
+            var deviceIdentifier = BuildChildDeviceIdentifierEx(deviceInfo);
 
             // This is true only when a family factory matches. Create can still succeed through
             // the generic plugin when this returns false.
             return mefParts.DeviceFamilyFactoryParts.Any(deviceFamilyFactoryPart => deviceFamilyFactoryPart.CanCreateInstance(deviceIdentifier));
         }
 
-        private static ChildDeviceIdentifierEx.ChildDeviceIdentifierEx BuildChildDeviceIdentidierEx(ChildDeviceInfo deviceInfo)
+        private static ChildDeviceIdentifierEx.ChildDeviceIdentifierEx BuildChildDeviceIdentifierEx(ChildDeviceInfo deviceInfo)
         {            
             // The serial is cut to its fixed-length prefix. For example, a fixed length of 8 keeps
             // the first 8 characters. A shorter serial throws ArgumentOutOfRangeException. First
