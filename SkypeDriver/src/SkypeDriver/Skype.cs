@@ -409,14 +409,14 @@ namespace SkypeDriver
                         // A non-numeric id makes int.Parse throw. RxThreadWorker logs it and the
                         // message is dropped.
                         id = int.Parse(words[1]);
-                        string mt = words[2];
-                        string v1 = words[3];
+                        string callProperty = words[2];
+                        string propertyValue = words[3];
 
                         // CALL prefix matches
-                        if (mt == "STATUS")
+                        if (callProperty == "STATUS")
                         {
                             // Status update
-                            switch (v1)
+                            switch (propertyValue)
                             {
                                 case "ROUTING":
                                     callManager.FromSkypeCallRouting(id);
@@ -444,12 +444,12 @@ namespace SkypeDriver
                                     break;
                             }
                         }
-                        else if (mt == "PARTNER_HANDLE")
+                        else if (callProperty == "PARTNER_HANDLE")
                         {
                             // Partner handle, such as a username or a phone number
-                            callManager.FromSkypePartnerHandle(id, v1);
+                            callManager.FromSkypePartnerHandle(id, propertyValue);
                         }
-                        else if (mt == "PARTNER_DISPNAME")
+                        else if (callProperty == "PARTNER_DISPNAME")
                         {
                             // Partner display name
                             try
@@ -467,10 +467,10 @@ namespace SkypeDriver
                                 // due to unexpected missing attributes in the answer
                             }
                         }
-                        else if (mt == "CONF_ID")
+                        else if (callProperty == "CONF_ID")
                         {
                             // Conference ID
-                            int conferenceId = int.Parse(v1);
+                            int conferenceId = int.Parse(propertyValue);
                             // Only positive conference ids are passed on.
                             if (conferenceId > 0)
                             {
