@@ -23,7 +23,7 @@ namespace FirmwareUpdateApi
     /// </summary>
     public class CsrStmFirmwareUpdater : IFirmwareUpdater, IDisposable
     {
-        const int USB_VENDOR_ID = 0x0B0E;
+        const int USB_VENDOR_ID = Constants.CSR_VENDOR_ID;
         const int APACHE_HEADSET_DFU_USB_PRODUCT_ID = 0x1000;
         const int APACHE_BASE_BC_DFU_USB_PRODUCT_ID = 0x1001;
         const int APACHE_BASE_STM32_DFU_USB_PRODUCT_ID = 0x1002;
