@@ -385,8 +385,7 @@ namespace FirmwareUpdateApi
 
                 foreach(var fileInfo in list)
                 {
-                    var len = new FileInfo(fileInfo.Filename).Length;
-                    totalLength += len;
+                    totalLength += new FileInfo(fileInfo.Filename).Length;
                 }
             }else
             {
