@@ -813,10 +813,10 @@ namespace FirmwareUpdateApi
                 return false;
             }
 
-            string[] strs = comment.Split(' ');
+            string[] parts = comment.Split(' ');
             // The DFU comment must start with "1 " followed by a version token, e.g. "1 2.3.45"
             // gives version 2.3.45.
-            if (!comment.StartsWith("1 ") || strs.Length < 2)
+            if (!comment.StartsWith("1 ") || parts.Length < 2)
             {
                 preconditionStatus = PreconditionStatusCode.InvalidFirmwareFileFormat;
                 return false;
@@ -824,7 +824,7 @@ namespace FirmwareUpdateApi
 
             try
             {
-                FirmwareFileVersion = new Version(strs[1]);
+                FirmwareFileVersion = new Version(parts[1]);
             }
             catch (Exception)
             {
