@@ -148,10 +148,10 @@ namespace HANDSET450
             {
                 audioName = device.GetStringParameter(windowsHeadsetNameParameterId);
 
-                string tmp = device.GetStringParameter(skuParameterId);
-                if (!String.IsNullOrEmpty(tmp))
+                string deviceSku = device.GetStringParameter(skuParameterId);
+                if (!String.IsNullOrEmpty(deviceSku))
                 {
-                    sku = tmp;
+                    sku = deviceSku;
                 }
                 dectRegion = DeviceApi.Utilities.GetDectRegionName(device.GetIntegerParameter(dectRegionParameterId));
                 byte[] ba = device.GetByteArrayParameter(prodFwVersionParameterId);
