@@ -414,10 +414,10 @@ namespace Shell.Domain.Model.Configuration
                 {
                     // A missing row leaves the current in-memory value unchanged. This applies to
                     // each lookup in this method.
-                    var mm = generalSettingsAccess.GetGeneralSetting("ShowMiniMenu");
-                    if (mm != null)
+                    var showMiniMenuSetting = generalSettingsAccess.GetGeneralSetting("ShowMiniMenu");
+                    if (showMiniMenuSetting != null)
                     {
-                        generalSettings.ShowDashboard = mm.Value == "True";
+                        generalSettings.ShowDashboard = showMiniMenuSetting.Value == "True";
                     }
                 }
 
@@ -466,10 +466,10 @@ namespace Shell.Domain.Model.Configuration
                 }
                 else
                 {
-                    var au = generalSettingsAccess.GetGeneralSetting("AutoCheckForUpdates");
-                    if (au != null)
+                    var autoCheckForUpdatesSetting = generalSettingsAccess.GetGeneralSetting("AutoCheckForUpdates");
+                    if (autoCheckForUpdatesSetting != null)
                     {
-                        generalSettings.AutoCheckForUpdates = au.Value == "True";
+                        generalSettings.AutoCheckForUpdates = autoCheckForUpdatesSetting.Value == "True";
                     }
                 }
 
@@ -481,17 +481,17 @@ namespace Shell.Domain.Model.Configuration
                 }
                 else
                 {
-                    var pr = generalSettingsAccess.GetGeneralSetting("ShowProductRegistrationForm");
-                    if (pr != null)
+                    var showProductRegistrationFormSetting = generalSettingsAccess.GetGeneralSetting("ShowProductRegistrationForm");
+                    if (showProductRegistrationFormSetting != null)
                     {
-                        generalSettings.ShowProductRegistrationForm = pr.Value == "True";
+                        generalSettings.ShowProductRegistrationForm = showProductRegistrationFormSetting.Value == "True";
                     }
                 }
 
-                var pre = generalSettingsAccess.GetGeneralSetting("Presence");
-                if (pre != null)
+                var presenceSetting = generalSettingsAccess.GetGeneralSetting("Presence");
+                if (presenceSetting != null)
                 {
-                    generalSettings.EnablePresence = pre.Value == "True";
+                    generalSettings.EnablePresence = presenceSetting.Value == "True";
                 }
                 
                 var intro = generalSettingsAccess.GetGeneralSetting("IntroShownForVersion");

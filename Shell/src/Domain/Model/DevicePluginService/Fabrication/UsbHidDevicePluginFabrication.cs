@@ -34,7 +34,7 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
             {
                 // All top-level collections are copied before the factory lookup, so
                 // CanCreateInstance can inspect every one of them.
-                UsbHidDeviceIdentifierEx.TopLevelCollection tmp = new UsbHidDeviceIdentifierEx.TopLevelCollection
+                UsbHidDeviceIdentifierEx.TopLevelCollection identifierTopLevelCollection = new UsbHidDeviceIdentifierEx.TopLevelCollection
                 {
                     VendorId = topLevelCollection.VendorId,
                     ProductId = topLevelCollection.ProductId,
@@ -47,7 +47,7 @@ namespace Shell.Domain.Model.DevicePluginService.Fabrication
                     MainUsagePage = topLevelCollection.MainUsagePage,
                     MainUsagePageName = topLevelCollection.MainUsagePageName
                 };
-                deviceIdentifier.TopLevelCollections.Add(tmp);
+                deviceIdentifier.TopLevelCollections.Add(identifierTopLevelCollection);
             }
 
             // DevicePath preference is the first collection on usage page 0xFF00, then 0x0B, then
