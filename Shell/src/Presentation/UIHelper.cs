@@ -104,7 +104,7 @@ namespace Shell.Presentation
                 
                 if (result != null)
                 {
-                    result = FindNamedVisualChild<T>(result, targetName) as DependencyObject;
+                    result = FindNamedVisualChild<T>(result, targetName);
                     
                     if (result != null)
                     {
@@ -142,7 +142,7 @@ namespace Shell.Presentation
                 
                 if (result != null)
                 {
-                    result = FindVisualChild<T>(result) as DependencyObject;
+                    result = FindVisualChild<T>(result);
                     if (result != null && result is T)
                         break;
                 }
@@ -217,7 +217,7 @@ namespace Shell.Presentation
                 
                 if (result != null)
                 {
-                    result = FindVisualChildrenByHashCode<T>(result, hashCode) as DependencyObject;
+                    result = FindVisualChildrenByHashCode<T>(result, hashCode);
                     
                     if (result != null)
                     {

@@ -423,7 +423,7 @@ namespace Shell.Domain.Model.DomainService
                         // that is shown as the pairing error below.
                         foreach (var dp in devicePluginMergeService.DevicePlugins.Where(d => bag.Id == d.GetHashCode()))
                         {
-                            ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature) dp).EnterPairingMode();
+                            dp.EnterPairingMode();
                             break;
                         }
                     }
@@ -468,7 +468,7 @@ namespace Shell.Domain.Model.DomainService
                             return;
                         }
 
-                        ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)devicePlugin).ClearPairingList();
+                        devicePlugin.ClearPairingList();
                         // This reruns the full update path: republish the model, send
                         // notifications, re-read settings and re-add to tracking.
                         DevicePluginUpdated(devicePlugin);
@@ -504,7 +504,7 @@ namespace Shell.Domain.Model.DomainService
                 {
                     foreach (var dp in devicePluginMergeService.DevicePlugins.Where(d => bag.Id == d.GetHashCode()))
                     {
-                        ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)dp).BluetoothConnect();
+                        dp.BluetoothConnect();
                         break;
                     }
                 }
@@ -539,7 +539,7 @@ namespace Shell.Domain.Model.DomainService
                 {
                     foreach (var dp in devicePluginMergeService.DevicePlugins.Where(d => bag.Id == d.GetHashCode()))
                     {
-                        ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)dp).BluetoothDisconnect();
+                        dp.BluetoothDisconnect();
                         break;
                     }
                 }
@@ -974,7 +974,7 @@ namespace Shell.Domain.Model.DomainService
                             return;
                         }
 
-                        ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)devicePlugin).AutoPairing = !((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)devicePlugin).AutoPairing;
+                        devicePlugin.AutoPairing = !devicePlugin.AutoPairing;
                     }
                     catch (Exception exception)
                     {
@@ -1813,8 +1813,8 @@ namespace Shell.Domain.Model.DomainService
             CreateDomainModelAndNotifyColleagues(devicePlugin, softphoneIntegrationService);
 
             // We should never add a plugin event listener more than once and we should remember to unregister later
-            ((INotifyPropertyChanged)devicePlugin).PropertyChanged += OnPropertyChanged;
-            ((IDevicePlugin)devicePlugin).ExceptionFromWorkerThread += OnExceptionFromWorkerThread;
+            devicePlugin.PropertyChanged += OnPropertyChanged;
+            devicePlugin.ExceptionFromWorkerThread += OnExceptionFromWorkerThread;
 
             try
             {
@@ -1903,8 +1903,8 @@ namespace Shell.Domain.Model.DomainService
                 new DeleteDeviceDataModelMessageBag { Id = devicePlugin.GetHashCode() });
 
             // We need to stop listening to the removed device plugin
-            ((INotifyPropertyChanged)devicePlugin).PropertyChanged -= OnPropertyChanged;
-            ((IDevicePlugin)devicePlugin).ExceptionFromWorkerThread -= OnExceptionFromWorkerThread;
+            devicePlugin.PropertyChanged -= OnPropertyChanged;
+            devicePlugin.ExceptionFromWorkerThread -= OnExceptionFromWorkerThread;
 
             settingsTrackingService.RemoveDevice(devicePlugin.GetHashCode());
 
