@@ -62,7 +62,7 @@ namespace Tests.ShellBluetooth
             Assert.Equal("Fenlario 75e", this.SearchResult(second).DeviceSearchInfo.BluetoothName);
 
             // The first headset connects as it pairs, and is a wireless device behind the dongle.
-            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSearialNumber = "BTD0000001", TargetBluetoothAddress = first });
+            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSerialNumber = "BTD0000001", TargetBluetoothAddress = first });
             var headset = this.WaitForModel(first, m => m.IsBluetoothConnected);
             Assert.Equal("Fenlario 75e Headset", headset.AudioName);
             Assert.Equal("2.5.7", headset.FirmwareVersion);
@@ -71,7 +71,7 @@ namespace Tests.ShellBluetooth
             Assert.Equal(BluetoothConnectionState.Connected, Dongle(paired, "BTD0000001").PairingList[0].ConnectionInfo.ConnectionState);
 
             // The dongle keeps one connection: the second stays disconnected and is remembered.
-            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSearialNumber = "BTD0000001", TargetBluetoothAddress = second });
+            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSerialNumber = "BTD0000001", TargetBluetoothAddress = second });
             this.WaitUntil(() => ProgramModel.CachedDevices.GetCachedDevice(second) != null);
             var cached = ProgramModel.CachedDevices.GetCachedDevice(second);
             Assert.Equal("Fenlario 75e", cached.ProductName);
@@ -89,9 +89,9 @@ namespace Tests.ShellBluetooth
             this.PlugDongle(BleDongle, "BTD0000002");
             string first = this.Headset("50C2ED000021").SerialNumber, second = this.Headset("50C2ED000022").SerialNumber;
             this.recorder.WaitFor<UpdateBleDongleInfoMessageBag>(DongleInfo, bag => Dongle(bag, "BTD0000002") != null);
-            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSearialNumber = "BTD0000002", TargetBluetoothAddress = first });
+            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSerialNumber = "BTD0000002", TargetBluetoothAddress = first });
             this.WaitForModel(first, m => m.IsBluetoothConnected);
-            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSearialNumber = "BTD0000002", TargetBluetoothAddress = second });
+            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSerialNumber = "BTD0000002", TargetBluetoothAddress = second });
             this.recorder.WaitFor<UpdateBleDongleInfoMessageBag>(DongleInfo, bag => Dongle(bag, "BTD0000002")?.PairingList.Count == 2);
 
             // The dongle that pairs the address is found, and its connected headset makes way.
@@ -112,7 +112,7 @@ namespace Tests.ShellBluetooth
             this.PlugDongle(BleDongle, "BTD0000003");
             string headset = this.Headset("50C2ED000031").SerialNumber;
             this.recorder.WaitFor<UpdateBleDongleInfoMessageBag>(DongleInfo, bag => Dongle(bag, "BTD0000003") != null);
-            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSearialNumber = "BTD0000003", TargetBluetoothAddress = headset });
+            ProgramModel.Send("RequestPairAddressMessageBag", new RequestPairAddressMessageBag { BleDongleSerialNumber = "BTD0000003", TargetBluetoothAddress = headset });
             this.WaitForModel(headset, m => m.IsBluetoothConnected);
 
             ProgramModel.Send("RequestSetAutoPairingMessageBag", new RequestSetAutoPairingMessageBag { SerialNumber = "BTD0000003" });

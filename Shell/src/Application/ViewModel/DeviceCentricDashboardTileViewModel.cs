@@ -195,7 +195,7 @@ namespace Shell.Application.ViewModel
                 // is named.
                 this.mediatorFacade.NotifyColleagues("RequestConnectAddressMessageBag", new RequestConnectAddressMessageBag()
                 {
-                    BleDongleSearialNumber = null,
+                    BleDongleSerialNumber = null,
                     TargetBluetoothAddress = this.SerialNumber,
                     IsBleConnection = false
                 });
@@ -214,7 +214,7 @@ namespace Shell.Application.ViewModel
                 Logger.Write("[Track:UI Interaction.DisconnectAddress from Dashboard]", "RI");
                 this.mediatorFacade.NotifyColleagues("RequestDisconnectAddressMessageBag", new RequestDisconnectAddressMessageBag()
                 {
-                    BleDongleSearialNumber = null,
+                    BleDongleSerialNumber = null,
                     TargetBluetoothAddress = this.SerialNumber
                 });
             }

@@ -8,7 +8,7 @@ namespace Shell.Domain.DataTransferObjects
     [ExcludeFromCodeCoverage]
     public class RequestDisconnectAddressMessageBag
     {
-        public string BleDongleSearialNumber { get; set; }
+        public string BleDongleSerialNumber { get; set; }
 
         public string TargetBluetoothAddress { get; set; }
     }

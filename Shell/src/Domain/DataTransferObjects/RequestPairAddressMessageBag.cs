@@ -10,7 +10,7 @@ namespace Shell.Domain.DataTransferObjects
     {
         public int Id { get; set; }
 
-        public string BleDongleSearialNumber { get; set; }
+        public string BleDongleSerialNumber { get; set; }
 
         public string TargetBluetoothAddress { get; set; }
 

@@ -189,7 +189,7 @@ namespace Shell.Application.ViewModel.Menu
             IsConnecting = true;
 
             mediatorFacade.NotifyColleagues("RequestConnectAddressMessageBag",
-                                            new RequestConnectAddressMessageBag {BleDongleSearialNumber = serialNumber, TargetBluetoothAddress = bluetoothAddress, IsBleConnection = false});
+                                            new RequestConnectAddressMessageBag {BleDongleSerialNumber = serialNumber, TargetBluetoothAddress = bluetoothAddress, IsBleConnection = false});
         }
 
         private void DisconnectAddress(string serialNumber)
@@ -197,7 +197,7 @@ namespace Shell.Application.ViewModel.Menu
             Logger.Write("[Track:UI Interaction.Disconnect address]", "RI");
 
             mediatorFacade.NotifyColleagues("RequestDisconnectAddressMessageBag",
-                                            new RequestDisconnectAddressMessageBag {BleDongleSearialNumber = serialNumber, TargetBluetoothAddress = bluetoothAddress});
+                                            new RequestDisconnectAddressMessageBag {BleDongleSerialNumber = serialNumber, TargetBluetoothAddress = bluetoothAddress});
         }
 
         private void DeletePairingListRecord(string serialNumber)

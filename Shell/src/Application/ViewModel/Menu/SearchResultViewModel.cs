@@ -216,13 +216,13 @@ namespace Shell.Application.ViewModel.Menu
 
             // Id is this instance's hash code, tagging the request with the row that made it; hash
             // codes are not guaranteed unique across instances. The parent serial number goes in
-            // BleDongleSearialNumber while IsBlePairing is false.
+            // BleDongleSerialNumber while IsBlePairing is false.
             this.mediatorFacade.NotifyColleagues(
                 "RequestPairAddressMessageBag", 
                 new RequestPairAddressMessageBag
                     {
                         Id = this.GetHashCode(), 
-                        BleDongleSearialNumber = this.parentSerialNumber, 
+                        BleDongleSerialNumber = this.parentSerialNumber, 
                         TargetBluetoothAddress = this.bluetoothAddress, 
                         IsBlePairing = false
                     });

@@ -206,7 +206,7 @@ namespace Shell.Domain.Model.FeatureService
         [MediatorMessageSink("RequestPairAddressMessageBag")]
         private void RequestPairAddress(RequestPairAddressMessageBag bag)
         {
-            this.PairAddress(bag.Id, bag.BleDongleSearialNumber, bag.TargetBluetoothAddress, bag.IsBlePairing);
+            this.PairAddress(bag.Id, bag.BleDongleSerialNumber, bag.TargetBluetoothAddress, bag.IsBlePairing);
         }
 
         [MediatorMessageSink("RequestDeletePairingListRecordMessageBag")]
@@ -220,7 +220,7 @@ namespace Shell.Domain.Model.FeatureService
         [MediatorMessageSink("RequestConnectAddressMessageBag")]
         private void RequestConnectAddress(RequestConnectAddressMessageBag bag)
         {
-            var bleDongleSerialNumber = bag.BleDongleSearialNumber;
+            var bleDongleSerialNumber = bag.BleDongleSerialNumber;
             // if hosting BT dongle is not known, find it
             if (bleDongleSerialNumber == null)
             {
@@ -247,7 +247,7 @@ namespace Shell.Domain.Model.FeatureService
         [MediatorMessageSink("RequestDisconnectAddressMessageBag")]
         private void RequestDisconnectAddress(RequestDisconnectAddressMessageBag bag)
         {
-            var bleDongleSerialNumber = bag.BleDongleSearialNumber;
+            var bleDongleSerialNumber = bag.BleDongleSerialNumber;
             // if hosting BT dongle is not known, find it
             if (bleDongleSerialNumber == null)
             {
